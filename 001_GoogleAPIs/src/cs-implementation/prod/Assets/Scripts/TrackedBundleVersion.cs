@@ -1,0 +1,5 @@
+public class TrackedBundleVersion {
+
+  // the app's version
+  public readonly string current = "4.2";
+}
