@@ -1,5 +1,6 @@
 // Stand-in of the Unity 4 engine: immediate mode GUI. What each frame draws is recorded (that list is
-// the screen); a tap that the host sets for the frame makes the first button whose rect holds it return true.
+// the screen); a tap that the host sets for the frame makes the first button whose rect holds it return true
+// (only the modal window's buttons while one is shown).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -68,6 +69,8 @@ namespace UnityEngine
     }
 
     static GUISkin current = new GUISkin();
+    static bool modalShown, inModal;
+    static List<System.Action> windows = new List<System.Action>();
     static readonly Stack<Vector2> origins = new Stack<Vector2>();
 
     public static List<Control> drawn = new List<Control>();
@@ -81,6 +84,7 @@ namespace UnityEngine
 
     internal static void BeginFrame()
     {
+      modalShown = drawn.Exists(c => c.kind == "window");
       drawn = new List<Control>();
       origins.Clear();
       origins.Push(new Vector2(0, 0));
@@ -93,7 +97,7 @@ namespace UnityEngine
       if (string.IsNullOrEmpty(text))
         text = image != null ? image.name : style.normal.background != null ? style.normal.background.name : string.Empty;
       drawn.Add(new Control { kind = kind, rect = rect, text = text, style = style.name });
-      if (kind != "button" || !tap.HasValue || !rect.Contains(tap.Value)) return false;
+      if (kind != "button" || !tap.HasValue || !rect.Contains(tap.Value) || modalShown && !inModal) return false;
       tap = null;
       return true;
     }
@@ -113,13 +117,26 @@ namespace UnityEngine
     public static bool Button(Rect position, string text, GUIStyle style) { return Draw("button", position, text, null, style); }
     public static bool Button(Rect position, Texture image, GUIStyle style) { return Draw("button", position, null, image, style); }
 
+    // as in Unity, the window's function is called after the scripts' OnGUI
     public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, string text)
     {
-      Draw("window", clientRect, text, null, new GUIStyle());
-      PushOrigin(clientRect);
-      func(id);
-      PopOrigin();
+      windows.Add(() =>
+      {
+        Draw("window", clientRect, text, null, new GUIStyle());
+        PushOrigin(clientRect);
+        inModal = true;
+        func(id);
+        inModal = false;
+        PopOrigin();
+      });
       return clientRect;
+    }
+
+    internal static void EndFrame()
+    {
+      List<System.Action> pending = windows;
+      windows = new List<System.Action>();
+      foreach (System.Action window in pending) window();
     }
   }
 

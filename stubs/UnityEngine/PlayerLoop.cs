@@ -1,5 +1,5 @@
 // Stand-in of the Unity 4 engine: the player loop. Awake and Start of every script, then per frame:
-// the host's input, coroutines, Update, LateUpdate, OnGUI. An exception is logged and ends only that call
+// the host's input, coroutines, Update, LateUpdate, OnGUI (then GUI windows). An exception is logged and ends only that call
 // or coroutine. Callbacks posted to the main thread (as WebClient's events) run at the start of a frame.
 using System;
 using System.Collections;
@@ -70,6 +70,7 @@ namespace UnityEngine
       Send("LateUpdate");
       GUI.BeginFrame();
       Send("OnGUI");
+      Guard(GUI.EndFrame);
       Input.EndFrame();
       GUI.tap = null;
     }

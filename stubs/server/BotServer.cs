@@ -51,9 +51,9 @@ public class BotServer
     return server;
   }
 
-  public void Stop()
+  public void WaitForShutdown()
   {
-    app.StopAsync().Wait();
+    app.WaitForShutdown();
   }
 
   IResult Chat(HttpRequest request)

@@ -1,6 +1,5 @@
 // Runs the bot web service stand-in: dotnet run --project stubs/server -- PORT
 using System;
-using System.Threading;
 
 public static class Program
 {
@@ -8,6 +7,6 @@ public static class Program
   {
     BotServer server = BotServer.Start(args.Length > 0 ? int.Parse(args[0]) : 5080);
     Console.WriteLine("bot service stand-in at " + server.Url);
-    Thread.Sleep(Timeout.Infinite);
+    server.WaitForShutdown();
   }
 }
