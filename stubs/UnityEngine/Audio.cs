@@ -120,25 +120,34 @@ namespace UnityEngine
       if (clip == null || time >= clip.length) Stop();
     }
 
-    // Magnitudes of a windowed FFT over the 2 * samples.Length clip samples that end at the play position.
+    // Magnitudes of a windowed FFT over the last 2 * samples.Length samples of the mixer's output at the play position.
     public void GetSpectrumData(float[] samples, int channel, FFTWindow window)
     {
       Array.Clear(samples, 0, samples.Length);
       if (!isPlaying || clip == null) return;
       int n = samples.Length * 2;
-      int end = (int)(time * clip.frequency);
       double[] re = new double[n];
       double[] im = new double[n];
       for (int i = 0; i < n; i++)
       {
-        int at = (end - n + i) * clip.channels + Math.Min(channel, clip.channels - 1);
-        double v = at >= 0 && at < clip.data.Length ? clip.data[at] : 0;
+        // the clip as the mixer plays it, at its output rate
+        double position = (time - (double)(n - i) / OutputSampleRate) * clip.frequency;
+        int first = (int)Math.Floor(position);
+        double v = Sample(first, channel) + (position - first) * (Sample(first + 1, channel) - Sample(first, channel));
         double blackman = 0.42 - 0.5 * Math.Cos(2 * Math.PI * i / (n - 1)) + 0.08 * Math.Cos(4 * Math.PI * i / (n - 1));
         re[i] = v * blackman;
       }
       Fft(re, im);
       for (int k = 0; k < samples.Length; k++)
         samples[k] = (float)(Math.Sqrt(re[k] * re[k] + im[k] * im[k]) / samples.Length);
+    }
+
+    const int OutputSampleRate = 44100;
+
+    float Sample(int index, int channel)
+    {
+      int at = index * clip.channels + Math.Min(channel, clip.channels - 1);
+      return at >= 0 && at < clip.data.Length ? clip.data[at] : 0;
     }
 
     static void Fft(double[] re, double[] im)

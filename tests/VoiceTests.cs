@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class VoiceTests
+{
+  static int Keys(Harness play, string track)
+  {
+    AnimationState state = play.host.laura.GetComponent<Animation>()[track];
+    return state == null ? 0 : state.clip.curves.Values.Sum(c => c.length);
+  }
+
+  [Fact]
+  public void OtherLanguageIsFetchedFromTheOnlineTtsAndPlayed()
+  {
+    Harness play = new Harness();
+    play.Do("speak french");
+    Assert.True(play.RunUntil(() => play.audio.isPlaying && play.audio.clip.name.StartsWith("translate_tts?tl=fr")));
+    Assert.True(play.Shows("Bonjour, je suis Laura."));
+  }
+
+  [Fact]
+  public void UnreachableOnlineTtsLosesTheVoice()
+  {
+    Harness play = new Harness();
+    play.WaitReady();
+    Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:1");
+    play.host.Do("speak french");
+    Assert.True(play.RunUntil(() => play.Screen.Contains("I lost my voice")));
+  }
+
+  [Fact]
+  public void LipSyncAddsKeysFromTheSpokenAudio()
+  {
+    Harness play = new Harness();
+    int speak = 0, bones = 0;
+    Assert.True(play.RunUntil(() =>
+    {
+      if (play.audio.isPlaying && play.audio.clip.name.StartsWith("test"))
+      {
+        speak = Math.Max(speak, Keys(play, "sp_speak"));
+        bones = Math.Max(bones, Keys(play, "sp_bones"));
+      }
+      return speak > 7 * 3 * 2 && bones > 7 * 2 * 2;
+    }), "sp_speak keys " + speak + ", sp_bones keys " + bones);
+  }
+}
