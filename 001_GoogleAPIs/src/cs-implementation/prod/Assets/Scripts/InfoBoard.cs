@@ -19,7 +19,7 @@ public class InfoBoard : MonoBehaviour {
   {
     if (showIT && message != string.Empty)
     {
-      GUIStyle style = new GUIStyle("infoboard");
+      GUIStyle style = new GUIStyle(GUI.skin.label);
       style.fontSize = Screen.height / 35;
       style.alignment = TextAnchor.MiddleCenter;
       GUI.Label(new Rect(0, Screen.height / 2.2f, Screen.width, Screen.height / 12f), message, style);
