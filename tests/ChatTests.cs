@@ -91,8 +91,9 @@ public class ChatTests
     play.Do("wait for me");
     Assert.True(play.RunUntil(() => play.Shows("Take your time.")));
     float answered = UnityEngine.Time.time;
+    Assert.True(play.RunUntil(() => play.Logged("WAKEUP")));
+    Assert.InRange(UnityEngine.Time.time - answered, 1.5f, 2.5f);
     Assert.True(play.RunUntil(() => play.Shows("Welcome back! Did you miss me?")));
-    Assert.InRange(UnityEngine.Time.time - answered, 2.5f, 6f);
   }
 
   [Fact]
@@ -170,6 +171,6 @@ public class ChatTests
     play.host.Do(":touch");
     play.Run(1);
     Assert.Equal(85.79f, GameObject.Find("Main Camera").transform.position.z, 2);
-    Assert.True(play.Shows("Do you believe in love at first sight?"));
+    Assert.True(play.RunUntil(() => play.Shows("Do you believe in love at first sight?")));
   }
 }

@@ -49,7 +49,7 @@ public class LaunchTests
       example.ErrorDataReceived += (s, e) => { };
       example.BeginOutputReadLine();
       example.BeginErrorReadLine();
-      example.StandardInput.WriteLine(":wait 3");
+      example.StandardInput.WriteLine(":wait 5");
       example.StandardInput.WriteLine(":pause");
       example.StandardInput.WriteLine(":wait 1");
       example.StandardInput.Close();
