@@ -44,6 +44,13 @@ public sealed class Harness
   public string Screen { get { return host.ScreenText(); } }
   public bool Logged(string text) { lock (log) return log.Any(l => l.Contains(text)); }
 
+  // keys on all curves of one of Speecher's tracks (sp_speak, sp_mimic, sp_bones)
+  public int Keys(string track)
+  {
+    AnimationState state = host.laura.GetComponent<Animation>()[track];
+    return state == null ? 0 : state.clip.curves.Values.Sum(c => c.length);
+  }
+
   public bool Shows(string text)
   {
     return GUI.drawn.Any(c => c.text == text);

@@ -51,10 +51,6 @@ public class SpeechTests
     return data.ToArray();
   }
 
-  static int Keys(Harness play, string track)
-  {
-    return play.host.laura.GetComponent<Animation>()[track].clip.curves.Values.Sum(c => c.length);
-  }
 
   [Fact]
   public void PhonemeOfAVowelIsAMouthShapeAndOfSilenceNoSignal()
@@ -104,11 +100,11 @@ public class SpeechTests
 
     Assert.True(play.RunUntil(() => play.audio.isPlaying && play.audio.clip.name == "hello"));
     Assert.Equal(2, speecher.Status());
-    Assert.Equal(3 * 7 * 2, Keys(play, "sp_speak"));
-    Assert.Equal(5 * 7, Keys(play, "sp_mimic"));
-    Assert.Equal(2 * 7, Keys(play, "sp_bones"));
+    Assert.Equal(3 * 7 * 2, play.Keys("sp_speak"));
+    Assert.Equal(5 * 7, play.Keys("sp_mimic"));
+    Assert.Equal(2 * 7, play.Keys("sp_bones"));
     speecher.DeleteKey(0, 0, 0);
-    Assert.Equal(3 * 7, Keys(play, "sp_speak"));
+    Assert.Equal(3 * 7, play.Keys("sp_speak"));
 
     speecher.SpeechPause();
     Assert.False(play.audio.isPlaying);

@@ -6,11 +6,6 @@ using Xunit;
 
 public class VoiceTests
 {
-  static int Keys(Harness play, string track)
-  {
-    AnimationState state = play.host.laura.GetComponent<Animation>()[track];
-    return state == null ? 0 : state.clip.curves.Values.Sum(c => c.length);
-  }
 
   [Fact]
   public void OtherLanguageIsFetchedFromTheOnlineTtsAndPlayed()
@@ -40,8 +35,8 @@ public class VoiceTests
     {
       if (play.audio.isPlaying && play.audio.clip.name.StartsWith("test"))
       {
-        speak = Math.Max(speak, Keys(play, "sp_speak"));
-        bones = Math.Max(bones, Keys(play, "sp_bones"));
+        speak = Math.Max(speak, play.Keys("sp_speak"));
+        bones = Math.Max(bones, play.Keys("sp_bones"));
       }
       return speak > 7 * 3 * 2 && bones > 7 * 2 * 2;
     }), "sp_speak keys " + speak + ", sp_bones keys " + bones);

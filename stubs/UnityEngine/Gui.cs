@@ -47,10 +47,8 @@ namespace UnityEngine
     public GUIStyle button = "button";
   }
 
-  public class GUILayoutOption
-  {
-    internal float width, height;
-  }
+  // the stand-in's layout stacks controls and does not size them
+  public class GUILayoutOption { }
 
   public static class GUI
   {
@@ -145,8 +143,8 @@ namespace UnityEngine
     static Rect area;
     static float cursor;
 
-    public static GUILayoutOption Width(float width) { return new GUILayoutOption { width = width }; }
-    public static GUILayoutOption Height(float height) { return new GUILayoutOption { height = height }; }
+    public static GUILayoutOption Width(float width) { return new GUILayoutOption(); }
+    public static GUILayoutOption Height(float height) { return new GUILayoutOption(); }
 
     public static void BeginArea(Rect screenRect)
     {
