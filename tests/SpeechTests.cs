@@ -69,6 +69,15 @@ public class SpeechTests
     play.audio.Play();
     play.audio.time = 0.5f;
     Assert.Equal(-2, Convert.ToInt32(rt.GetPhonemeAtPosition(15)[0]));
+
+    // one strong peak above the band of a hummed M: no mouth shape
+    float[] tone = new float[22050];
+    for (int i = 0; i < tone.Length; i++) tone[i] = (float)(0.5 * Math.Sin(2 * Math.PI * 1000 * i / 22050));
+    Resource("tone", tone, null);
+    play.audio.clip = (AudioClip)Resources.Load("tone", typeof(AudioClip));
+    play.audio.Play();
+    play.audio.time = 0.5f;
+    Assert.Equal(-1, Convert.ToInt32(rt.GetPhonemeAtPosition(15)[0]));
   }
 
   [Fact]
@@ -80,10 +89,19 @@ public class SpeechTests
     Assert.True(speecher.LoadVisem(Visem(new[] { 3, 1, 9, 6 }, new[] { 3, 2 }, new[] { 3, 4, 0 }), position));
     Assert.Equal(0, speecher.Error());
 
+    speecher.StartCoroutine(speecher.LoadVisemFile("missing.visem", position));
+    play.Run(0.1f);
+    Assert.Equal(2, speecher.Error());
+
     Assert.False(speecher.LoadVisem(new byte[0], position));
     Assert.Equal(2, speecher.Error());
     Assert.Equal("Visem file not found", speecher.ErrorString());
     Assert.False(speecher.Ready());
+
+    speecher.StartCoroutine(speecher.LoadBoneFile(speecher.GetDataPath() + "Nobody.structure"));
+    play.Run(0.1f);
+    Assert.Equal(1, speecher.Error());
+    Assert.Equal("Structure file not found", speecher.ErrorString());
   }
 
   [Fact]
@@ -93,6 +111,7 @@ public class SpeechTests
     Speecher speecher = play.host.laura.GetComponent<Speecher>();
     play.WaitReady();
     Resource("hello", Vowel(2), Visem(new[] { 3, 1, 9, 6 }, new[] { 3, 2 }, new[] { 3, 4, 0 }));
+    Resource("bye", Vowel(1), Visem(new[] { 3, 1 }, new[] { 3, 2 }, new[] { 3, 4, 0 }));
     speecher.StartCoroutine(speecher.Load("hello", "wav"));
     Assert.True(play.RunUntil(() => speecher.GetAnimationPositionInStack("hello") == 0));
     Assert.True(speecher.PlayQueued("hello"));
@@ -105,6 +124,9 @@ public class SpeechTests
     Assert.Equal(2 * 7, play.Keys("sp_bones"));
     speecher.DeleteKey(0, 0, 0);
     Assert.Equal(3 * 7, play.Keys("sp_speak"));
+    speecher.MoveKey(9, 12, 0);
+    Assert.Equal(3 * 7, play.Keys("sp_speak"));
+    Assert.All(play.host.laura.GetComponent<Animation>()["sp_speak"].clip.curves.Values, c => Assert.Equal(12 / 30f, c[0].time));
 
     speecher.SpeechPause();
     Assert.False(play.audio.isPlaying);
@@ -113,5 +135,22 @@ public class SpeechTests
     speecher.Stop();
     Assert.False(play.audio.isPlaying);
     Assert.Equal(1, speecher.Status());
+
+    // queued after a speech that is not loaded yet, a second one plays after it (the app's own stop
+    // of the finished speech, 0.3 s later, passes first)
+    speecher.StartCoroutine(speecher.Load("bye", "wav"));
+    Assert.True(play.RunUntil(() => speecher.GetAnimationPositionInStack("bye") == 1 && speecher.Status() == 1));
+    play.Run(0.5f);
+    speecher.Stop();
+    speecher.PlayQueued("bye");
+    speecher.PlayQueued("hello");
+    Assert.True(play.RunUntil(() => play.audio.isPlaying && play.audio.clip.name == "bye"));
+    Assert.True(play.RunUntil(() => play.audio.isPlaying && play.audio.clip.name == "hello"));
+
+    // the speech played last is removed: the one left is loaded before it plays
+    speecher.Stop();
+    speecher.RemoveSpeechStack(0);
+    speecher.StartCoroutine(speecher.Play("bye"));
+    Assert.True(play.RunUntil(() => play.audio.isPlaying && play.audio.clip.name == "bye"));
   }
 }

@@ -5,12 +5,20 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
+  public struct Keyframe
+  {
+    public float time { get; set; }
+    public float value { get; set; }
+  }
+
   public class AnimationCurve
   {
     readonly List<float> times = new List<float>();
     readonly List<float> values = new List<float>();
 
     public int length { get { return times.Count; } }
+
+    public Keyframe this[int index] { get { return new Keyframe { time = times[index], value = values[index] }; } }
 
     public int AddKey(float time, float value)
     {

@@ -147,6 +147,7 @@ public class SpeecherRT : MonoBehaviour {
         while(FRandom != 0 && FaceEmotion_Prevt == FRandom) FRandom = Mathf.RoundToInt(Random.Range(0,4));
         if(FaceEmotion_PrevState != 0) FRandom = 0;
         FaceEmotion_PrevState = FRandom;
+        if(FRandom != 0) FaceEmotion_Prevt = FRandom;
         AddKeyAtCurrentPos(1,FRandom);
     }
     private int HeadKey;
@@ -480,7 +481,7 @@ public class SpeecherRT : MonoBehaviour {
         }
         i = -1;
         if(i1 == 1){
-            i = OnePeakPhonemeFind(j);
+            i = OnePeakPhonemeFind(RuntimeServices.UnboxInt32(RequestPeaks[j]));
             Seq.push(i);
         }
         if(i1 == 2){
@@ -614,7 +615,7 @@ public class SpeecherRT : MonoBehaviour {
         if((peak1 == 0 || peak1 == 1 || peak1 == 2) && (peak2 == 8 || peak2 == 9) && peak1L > 80 && peak2L < 30 && peak2L > 10) {
             ret = 5;
         }
-        if(ret == -1 && (peak1 == 0 || peak1 == 1) && (peak2 == 8 || peak2 == 9) && peak2L > 80 && peak2L < 20) {
+        if(ret == -1 && (peak1 == 0 || peak1 == 1) && (peak2 == 8 || peak2 == 9) && peak1L > 80 && peak2L < 20) {
             ret = 5;
         }
         DebugLog("TwoPeakPhonemeFind return "+ret);

@@ -129,6 +129,7 @@ public class Speecher : MonoBehaviour {
 	
 	
 	public virtual IEnumerator Play (object AnimationName) {
+		var QueueRun = QueueRunPlay;
 		if(ShowDebugLog) Debug.Log("Play("+AnimationName+")");
 		var AN = GetAnimationPositionInStack((string)AnimationName);
 		
@@ -138,10 +139,12 @@ public class Speecher : MonoBehaviour {
 		
 			if (AN!=-1) {
 				if(AN!=CurrentSpeechStackPosition) yield return StartCoroutine(CopyAnimationFromStack(AN));
+				QueueRunPlay = QueueRun;
 				
 				CurrentSpeechStackPosition = AN;
 				if(ShowDebugLog) Debug.Log("SpeechPlay idx = "+AN);
 				StartCoroutine(SpeechPlay());
+				QueueRunPlay = false;
 			}
 		}		
 	}
@@ -251,6 +254,7 @@ public class Speecher : MonoBehaviour {
 		
 		if(!string.Empty.Equals(_FileName)) {
 		
+			if(SpeechError==4) SpeechError = 0;
 			var AN = GetAnimationPositionInStack((string)_FileName);
 		
 			if(AN==-1) AN = NewSpeechStack(_FileName);		
@@ -457,7 +461,7 @@ public class Speecher : MonoBehaviour {
 		ss.Clear();
 		SpeechStack[(int)pos] = ss;
 		SpeechStack.RemoveAt((int)pos);		
-		CurrentSpeechStackPosition = SpeechStack.length-1;
+		CurrentSpeechStackPosition = -1;
 	}
 	
 	public virtual void AddKeyToStack (int StackPos,float _time,object phoneme,int trak,object OnlyBoneN) {
@@ -775,14 +779,14 @@ public class Speecher : MonoBehaviour {
 		isLoadBoneFile = true;
 		
 
-		var BonesDataFile = (TextAsset)Resources.Load("woman.structure");
+		var BonesDataFile = (TextAsset)Resources.Load(System.IO.Path.GetFileName(url));
 		yield return BonesDataFile;
 		
 		
 
 		
 		
-		var bytes = BonesDataFile.bytes;	
+		var bytes = BonesDataFile ? BonesDataFile.bytes : new byte[0];	
 		
 		SpeechStatment = 1;
 		if(bytes.Length>0) {
@@ -903,6 +907,7 @@ public class Speecher : MonoBehaviour {
 			}
 			if(ShowDebugLog) DebugLog("File bone structure loaded."+url);
 			isLoadBoneFile = false;
+			SpeechStatment = 0;
 		} else {
 			isLoadBoneFile = true;
 			SpeechError = 1;
@@ -921,7 +926,7 @@ public class Speecher : MonoBehaviour {
 			yield return tmpVisemFile;
 			
 			if(ShowDebugLog) Debug.Log("Visem filename:"+url+" data size is "+tmpVisemFile.bytes.Length);
-			LoadVisem(tmpVisemFile.bytes,(int)StackPosition);			
+			LoadVisem(tmpVisemFile ? tmpVisemFile.bytes : new byte[0],(int)StackPosition);			
 			isLoadVisemFile = false;
 			SpeechStatment = 1;
 				
@@ -952,10 +957,11 @@ public class Speecher : MonoBehaviour {
 			var extAnimation = string.Empty;
 			if(extAnimationLen > 0) {
 				for(var j = 0;j<extAnimationLen;j++){
-					extAnimation+= (BitConverter.ToChar(data, index));
+					extAnimation+= (Convert.ToChar(data[index]));
 					index++;
 				}
 				if(ShowDebugLog) Debug.Log("Load extAnimation = "+extAnimation+"; Extlen = "+extAnimationLen);
+				AddExtAnimation(StackPosition, extAnimation);
 						
 			}
 			
@@ -1139,9 +1145,10 @@ public class Speecher : MonoBehaviour {
 		StoreAnimationTrack();
 	}
 	
-	// remove bone key at the given time on track
+	// move bone keys from one time to another on track
 	public virtual void MoveKey (float _from,float _time,int track) {
 		
+		_from/=30;
 		_time/=30;
 		var track_ = (ScriptArray)AnimationCurves[track];			
 		var Track = (ScriptArray)null;
@@ -1180,7 +1187,7 @@ public class Speecher : MonoBehaviour {
 				track_ = (ScriptArray)AnimationCurves[track];			
 				Track=(ScriptArray)track_[Bone];
 				Bk = (AnimationCurve)Track[i];			
-				Bk.RemoveKey((int)(_time/fps));
+				for (var k=0;k<Bk.length;k++) if(Bk[k].time==_from) { var v = Bk[k].value; Bk.RemoveKey(k); Bk.AddKey(_time,v); break; }
 				Track[i] = Bk;
 				track_[Bone] = Track;
 				AnimationCurves[track] = track_;	
