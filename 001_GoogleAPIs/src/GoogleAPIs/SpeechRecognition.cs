@@ -280,6 +280,7 @@ public class SpeechRecognition : UnityEngine.MonoBehaviour
                     
                     showRecordingPlane = true;
                     
+                    if (toastExample != null) toastExample.Dispose();
                     toastExample = null;
                     
                     GoogleASRStarted = true;
@@ -288,6 +289,7 @@ public class SpeechRecognition : UnityEngine.MonoBehaviour
                     {
                         using (UnityEngine.AndroidJavaClass playerClass = new UnityEngine.AndroidJavaClass("com.unity3d.player.UnityPlayer"))
                         {
+                            if (activityContext != null) activityContext.Dispose();
                             activityContext = playerClass.GetStatic<UnityEngine.AndroidJavaObject>("currentActivity");
                         }
                         
@@ -343,6 +345,7 @@ public class SpeechRecognition : UnityEngine.MonoBehaviour
                     {
                         if(_toastExample != null)
                         {
+                            toastExample.Dispose();
                             toastExample = _toastExample.CallStatic<UnityEngine.AndroidJavaObject>("instance");
                             toastExample.Call("setContext", activityContext);
                             
@@ -522,7 +525,7 @@ public class SpeechRecognition : UnityEngine.MonoBehaviour
         int end = rawAudio.Length - 1;
         
         // find begin for audio
-        while (System.Math.Abs(rawAudio[start]) < 0.00001 && start < rawAudio.Length)
+        while (start < rawAudio.Length && System.Math.Abs(rawAudio[start]) < 0.00001)
         {
             start++;
         }
@@ -534,15 +537,15 @@ public class SpeechRecognition : UnityEngine.MonoBehaviour
         }
         
         // temporary storage for cut audio
-        short[] temp = new short[end - start];
+        short[] temp = new short[end - start + 1];
         
         // storage for conversion float to byte
-        byte[] byteAudio = new byte[(end - start) * 2];
+        byte[] byteAudio = new byte[(end - start + 1) * 2];
         
         int rescaleFactor = 32767; //to convert float to Int16
         
         // conver from float to byte
-        for (int i = start; i < end; i++)
+        for (int i = start; i <= end; i++)
         {
             // cut unnecessary parts and float => byte data convert
             temp[i - start] = (short)(rawAudio[i] * rescaleFactor);
