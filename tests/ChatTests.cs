@@ -34,6 +34,21 @@ public class ChatTests
   }
 
   [Fact]
+  public void OpeningTheKeyboardWhileSpeakingStopsTheWholeAnswer()
+  {
+    Harness play = new Harness();
+    play.Do("tell me a story");
+    Assert.True(play.RunUntil(() => play.audio.isPlaying && play.audio.clip.name.StartsWith("test")));
+    play.host.Do(":field");
+    play.host.Do(":touch");
+    play.Run(0.5f);
+    Assert.False(play.audio.isPlaying);
+    float end = UnityEngine.Time.time + 5;
+    play.RunUntil(() => play.audio.isPlaying || UnityEngine.Time.time >= end);
+    Assert.False(play.audio.isPlaying);
+  }
+
+  [Fact]
   public void AnswerThatIsNoBotXmlAsksForAnotherQuestion()
   {
     Harness play = new Harness(Harness.Server.Url + "img/");

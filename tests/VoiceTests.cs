@@ -14,6 +14,18 @@ public class VoiceTests
     play.Do("speak french");
     Assert.True(play.RunUntil(() => play.audio.isPlaying && play.audio.clip.name.StartsWith("translate_tts?tl=fr")));
     Assert.True(play.Shows("Bonjour, je suis Laura."));
+
+    // with another engine on the device English goes online too: a long answer in chunks, then its emotion
+    Environment.SetEnvironmentVariable("LAURA_TTS_PROVIDER", "com.svox.pico");
+    try
+    {
+      play.Do("tell me a story");
+      Assert.True(play.RunUntil(() => File.Exists(Path.Combine(play.data, "Smile.csv"))));
+    }
+    finally
+    {
+      Environment.SetEnvironmentVariable("LAURA_TTS_PROVIDER", null);
+    }
   }
 
   [Fact]

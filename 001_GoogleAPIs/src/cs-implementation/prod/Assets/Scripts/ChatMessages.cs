@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -110,6 +111,7 @@ public class ChatMessages : MonoBehaviour {
   IList<Transform> sortedTargetBones;
   List<List<float>> animationList;
   int playEmoSeqIterator = 0;
+  int playEmoSeqRun = 0;
   Dictionary<string, List<Vector3>> savedFaceState;
   Dictionary<string, List<List<float>>> AllEmosFiles;
   TouchScreenKeyboard keyboard;
@@ -199,6 +201,7 @@ public class ChatMessages : MonoBehaviour {
     Handheld.StopActivityIndicator();
     for (var i = 0; i < files.Count; i++)
     {
+      if (stopAudioArray) yield break;
       if (types[i] != "emo")
       {
         if (audioClips[a])
@@ -320,6 +323,7 @@ public class ChatMessages : MonoBehaviour {
         wc.DownloadFileAsync(new System.Uri(globalScript.wsUrl + "emos/" + sLine), Application.persistentDataPath + "/" + sLine);
       }
     }
+    reader.Close();
   }
 
   public bool SendingToBotService()
@@ -890,6 +894,7 @@ public class ChatMessages : MonoBehaviour {
         int values = 500;
         int rnd = UnityEngine.Random.Range(0, 6);
         playEmoSeqStartVal = rnd * values;
+        if (playEmoSeqStartVal > animationList.Count) playEmoSeqStartVal = 0;
         if (playEmoSeqStartVal > 0)
         {
           prevTime = animationList[playEmoSeqStartVal-1][0];
@@ -906,7 +911,7 @@ public class ChatMessages : MonoBehaviour {
         {
           if (j <= 11)//skip columns 12 and 13 that cause eyebrows to move
           {
-            float p = (float.Parse(vol) / 100);
+            float p = (float.Parse(vol, CultureInfo.InvariantCulture) / 100);
             skinnedMeshRenderer.SetBlendShapeWeight(emoCount, a[j] * p);
             emoCount++;
           }
@@ -924,7 +929,7 @@ public class ChatMessages : MonoBehaviour {
           prevTime = a[0];
         }
         else{
-          float frameInterval = (float)(1.0 / ((float)anims.Count / float.Parse(duaration)));           
+          float frameInterval = (float)(1.0 / ((float)anims.Count / float.Parse(duaration, CultureInfo.InvariantCulture)));           
           float ratio = frameInterval / (a[0] - prevTime);
           yield return new WaitForSeconds((a[0] - prevTime) * ratio);
           prevTime = a[0];
@@ -941,6 +946,7 @@ public class ChatMessages : MonoBehaviour {
   public IEnumerator playEmoSeq(string anim, string vol = "100", string duaration = "-1.0")
   {
     Debug.Log("playing emos");
+    int run = ++playEmoSeqRun;
     int status = 200;
     skinnedMeshRenderer.SetBlendShapeWeight(0, 0);
     skinnedMeshRenderer.SetBlendShapeWeight(1, 0);
@@ -964,13 +970,14 @@ public class ChatMessages : MonoBehaviour {
         int values =500;
         int rnd = UnityEngine.Random.Range(0, 6);
         playEmoSeqStartVal = rnd * values;
+        if (playEmoSeqStartVal > animationList.Count) playEmoSeqStartVal = 0;
         if (playEmoSeqStartVal > 0)
         {
           prevTime = animationList[playEmoSeqStartVal - 1][0];
         }
       }
       playEmoSeqIterator = playEmoSeqStartVal;
-      while (playEmoSeqIterator < animationList.Count)
+      while (playEmoSeqIterator < animationList.Count && run == playEmoSeqRun)
       {
         List<float> a = new List<float>();
         a = animationList[playEmoSeqIterator];
@@ -981,7 +988,7 @@ public class ChatMessages : MonoBehaviour {
           {
             if (j <= 11)//skip columns 12 and 13 that cause eyebrows to move
             {
-              float p = (float.Parse(vol) / 100);
+              float p = (float.Parse(vol, CultureInfo.InvariantCulture) / 100);
               skinnedMeshRenderer.SetBlendShapeWeight(emoCount, a[j] * p);
               emoCount++;
             }
@@ -1003,17 +1010,17 @@ public class ChatMessages : MonoBehaviour {
             // each second with 24 animation frames. 
             // So if you want speech to last 5 seconds instead of 11, 
             // you need animation frames not with the difference of 1/24 seconds, but with the difference of 1/24 seconds * 24 frames / 5 seconds.
-            float frameInterval = (float)(1.0 / ((float)animationList.Count / float.Parse(duaration)));
+            float frameInterval = (float)(1.0 / ((float)animationList.Count / float.Parse(duaration, CultureInfo.InvariantCulture)));
             float ratio = frameInterval / (a[0] - prevTime);
             yield return new WaitForSeconds((a[0] - prevTime) * ratio);
             prevTime = a[0];
           }
         }
-        playEmoSeqIterator++;
+        if (run == playEmoSeqRun) playEmoSeqIterator++;
         
       }
       yield return new WaitForSeconds(0);
-      if (!audio.isPlaying)
+      if (!audio.isPlaying && run == playEmoSeqRun)
         StartCoroutine(playEmoSeq("Idle", "100", "-1.0"));
     }
   }
@@ -1022,7 +1029,7 @@ public class ChatMessages : MonoBehaviour {
     Debug.Log("move bones for time");
     float start = Time.deltaTime;
     int i = 10000;
-    for (; i > i / 2; i--)
+    for (int half = i / 2; i > half; i--)
     {
       moveBones(bone, xpseed, yspeed, zspeed);
     }
@@ -1740,7 +1747,7 @@ public class ChatMessages : MonoBehaviour {
         {
           emCount++;
           XmlDocument emotion = new XmlDocument();
-          emotion.LoadXml(String.Format("<{0}/>", text[i]));
+          emotion.LoadXml(String.Format("<{0}/>", text2[i]));
           XmlElement root = emotion.DocumentElement;
           string emoType = String.Empty;
           string emoVol = String.Empty;
@@ -1828,11 +1835,11 @@ public class ChatMessages : MonoBehaviour {
 
       setBonesRotation2Zero();
 
-      speecherRTScript.SetSourceAndBuffering(audio);
+      yield return StartCoroutine(speecherRTScript.SetSourceAndBuffering(audio));
 
       if (speecherRTScript.BufferReady && !audio.isPlaying)
       {
-        speecherRTScript.Play();
+        yield return StartCoroutine(speecherRTScript.Play());
       }
     }
     else
@@ -1926,7 +1933,7 @@ public class ChatMessages : MonoBehaviour {
     if (anim.Contains("smiletiny"))
     {
       animation.Play("SmileTiny");
-      yield return new WaitForSeconds(animation["smiletiny"].length);
+      yield return new WaitForSeconds(animation["SmileTiny"].length);
     }
     if (anim.ToLower().Contains("smilewide"))
     {
@@ -1938,69 +1945,69 @@ public class ChatMessages : MonoBehaviour {
     {
       animation["Happy"].speed = 0.08f;
       animation.Play("Happy");
-      yield return new WaitForSeconds(animation["happy"].length);
+      yield return new WaitForSeconds(animation["Happy"].length);
     }
     if (anim.Contains("surprised"))
     {
       animation.Play("Surprised");
-      yield return new WaitForSeconds(animation["surprised"].length);
+      yield return new WaitForSeconds(animation["Surprised"].length);
     }
     if (anim.Contains("excited"))
     {
       animation.Play("Excited");
-      yield return new WaitForSeconds(animation["excited"].length);
+      yield return new WaitForSeconds(animation["Excited"].length);
     }
     if (anim.Contains("yesnod"))
     {
       animation.Play("YesNod");
       animation["YesNod"].speed = 0.08f;
-      yield return new WaitForSeconds(animation["yesnod"].length);
+      yield return new WaitForSeconds(animation["YesNod"].length);
     }
     if (anim.Contains("nonod"))
     {
       animation.Play("NoNod");
       animation["NoNod"].speed = 0.08f;
-      yield return new WaitForSeconds(animation["nonod"].length);
+      yield return new WaitForSeconds(animation["NoNod"].length);
     }
     if (anim.Contains("[angryleyebrow]"))
     {
       animation.Play("AngryLeyeBrow");
-      yield return new WaitForSeconds(animation["angryleyebrow"].length);
+      yield return new WaitForSeconds(animation["AngryLeyeBrow"].length);
     }
     if (anim.Contains("angryreyebrow"))
     {
       animation.Play("AngryReyeBrow");
-      yield return new WaitForSeconds(animation["angryreyebrow"].length);
+      yield return new WaitForSeconds(animation["AngryReyeBrow"].length);
     }
     if (anim.Contains("angry"))
     {
       animation.Play("Angry");
-      yield return new WaitForSeconds(animation["angry"].length);
+      yield return new WaitForSeconds(animation["Angry"].length);
     }
     if (anim.Contains("sad"))
     {
       animation.Play("Sad");
-      yield return new WaitForSeconds(animation["sad"].length);
+      yield return new WaitForSeconds(animation["Sad"].length);
     }
     if (anim.Contains("sceptical"))
     {
       animation.Play("Sceptical");
-      yield return new WaitForSeconds(animation["sceptical"].length);
+      yield return new WaitForSeconds(animation["Sceptical"].length);
     }
     if (anim.Contains("grumpy"))
     {
       animation.Play("Grumpy");
-      yield return new WaitForSeconds(animation["grumpy"].length);
+      yield return new WaitForSeconds(animation["Grumpy"].length);
     }
     if (anim.Contains("guilty"))
     {
       animation.Play("Guilty");
-      yield return new WaitForSeconds(animation["guilty"].length);
+      yield return new WaitForSeconds(animation["Guilty"].length);
     }
     if (anim.Contains("wink"))
     {
       animation.Play("Wink");
-      yield return new WaitForSeconds(animation["wink"].length);
+      yield return new WaitForSeconds(animation["Wink"].length);
     }
   }
 
@@ -2551,12 +2558,14 @@ public class ChatMessages : MonoBehaviour {
           if (maxWait < 1)
           {
             print("Timed out");
+            Input.location.Stop();
           }
 
           // Connection has failed
           if (Input.location.status == LocationServiceStatus.Failed)
           {
             print("Unable to determine device location");
+            Input.location.Stop();
           }
           else if (Input.location.status == LocationServiceStatus.Running)
           {
@@ -2590,7 +2599,7 @@ public class ChatMessages : MonoBehaviour {
       if (message.IndexOf("<confidence") != -1)
       {
         string temp = message.Remove(message.IndexOf("<confidence"));
-        AddChatMessage(message, "user");
+        AddChatMessage(temp, "user");
         scrollPosition.y = Mathf.Infinity;
       }
       else
@@ -2635,6 +2644,7 @@ public class ChatMessages : MonoBehaviour {
         return;
       };
       wcc.DownloadFileAsync(new System.Uri(globalScript.wsUrl + "emos/files.txt"), Application.persistentDataPath + "/files.txt");
+      while (wcc.IsBusy) yield return null;
     }
 
 
@@ -2687,19 +2697,21 @@ public class ChatMessages : MonoBehaviour {
       isFileDownloaded = false;
 
       WebClient wck = new WebClient();
+      string tempFile = Application.persistentDataPath + "/" + url + ".csv_temp" + Guid.NewGuid();
       wck.Headers.Add("User-Agent", "Mozilla/4.0 (compatible; MSIE 8.0)");
       wck.DownloadFileCompleted += delegate(System.Object sender, System.ComponentModel.AsyncCompletedEventArgs e)
       {
         isFileDownloaded = true;
-        File.Move(Application.persistentDataPath + "/" + url + ".csv_temp", Application.persistentDataPath + "/" + url + ".csv");
-        File.Delete(Application.persistentDataPath + "/" + url + ".csv_temp");
+        if (e.Error == null && !File.Exists(Application.persistentDataPath + "/" + url + ".csv"))
+          File.Move(tempFile, Application.persistentDataPath + "/" + url + ".csv");
+        File.Delete(tempFile);
         return;
       };
       wck.DownloadProgressChanged += delegate(System.Object sender, System.Net.DownloadProgressChangedEventArgs e)
       {
         return;
       };
-      wck.DownloadFileAsync(new System.Uri(globalScript.wsUrl + "emos/" + url + ".csv"), Application.persistentDataPath + "/" + url + ".csv_temp");
+      wck.DownloadFileAsync(new System.Uri(globalScript.wsUrl + "emos/" + url + ".csv"), tempFile);
     }
 
     if (File.Exists(Application.persistentDataPath + "/" + url + ".csv"))
@@ -2714,7 +2726,7 @@ public class ChatMessages : MonoBehaviour {
           for (int j = 0; j < animArr.Length; j++)
           {
             animArr[j] = animArr[j].Replace(",", ".");
-            anim.Add(float.Parse(animArr[j]));
+            anim.Add(float.Parse(animArr[j], CultureInfo.InvariantCulture));
           }
           animationList.Add(anim);
           emoArray.Add(anim);
