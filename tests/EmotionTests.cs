@@ -36,9 +36,10 @@ public class EmotionTests
     play.chat.DownloadImage("rome.jpg");
     Assert.True(play.RunUntil(() => File.Exists(Path.Combine(play.data, "rome.jpg"))));
 
-    // two downloads of one animation at once: one whole file is kept
+    // two calls for a missing animation at once: one download, one whole file kept
     play.chat.readEmosCSV("Frown", 200);
     play.chat.readEmosCSV("Frown", 200);
+    Assert.Single(Directory.GetFiles(play.data, "Frown.csv_temp*"));
     Assert.True(play.RunUntil(() => File.Exists(Path.Combine(play.data, "Frown.csv"))));
     play.Run(1);
     Assert.False(play.Logged("Frown.csv_temp"));

@@ -114,6 +114,7 @@ public class ChatMessages : MonoBehaviour {
   int playEmoSeqRun = 0;
   Dictionary<string, List<Vector3>> savedFaceState;
   Dictionary<string, List<List<float>>> AllEmosFiles;
+  Dictionary<string, WebClient> emosDownloads = new Dictionary<string, WebClient>();
   TouchScreenKeyboard keyboard;
   AndroidJavaObject TTSObject;
   AndroidJavaObject TTSactivityContext;
@@ -2692,11 +2693,12 @@ public class ChatMessages : MonoBehaviour {
     }
 
     bool isFileDownloaded = true;
-    if (!File.Exists(Application.persistentDataPath + "/" + url+".csv"))
+    if (!File.Exists(Application.persistentDataPath + "/" + url+".csv") && !(emosDownloads.ContainsKey(url) && emosDownloads[url].IsBusy))
     {
       isFileDownloaded = false;
 
       WebClient wck = new WebClient();
+      emosDownloads[url] = wck;
       string tempFile = Application.persistentDataPath + "/" + url + ".csv_temp" + Guid.NewGuid();
       wck.Headers.Add("User-Agent", "Mozilla/4.0 (compatible; MSIE 8.0)");
       wck.DownloadFileCompleted += delegate(System.Object sender, System.ComponentModel.AsyncCompletedEventArgs e)
