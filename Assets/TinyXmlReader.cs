@@ -39,11 +39,11 @@ public class TinyXmlReader
 			
 		idx++; // step over '<'
 		var endChar = IndexOf('>',idx);
-		var endSepace = IndexOf(' ',idx);
+		var endSpace = IndexOf(' ',idx);
 
-		if (endSepace == -1 || endChar < endSepace) 
+		if (endSpace == -1 || endChar < endSpace) 
         {
-			endSepace = endChar;
+			endSpace = endChar;
 		}
 			
 		if (endChar == -1) 
@@ -52,7 +52,7 @@ public class TinyXmlReader
         }
 
         // read tag
-		tagName = xmlString.Substring(idx,endSepace-idx);
+		tagName = xmlString.Substring(idx,endSpace-idx);
 
 		idx = endChar; // next '<' will be at some later time
 			

@@ -45,7 +45,7 @@ public class SpeechRecognition : UnityEngine.MonoBehaviour
     
     UnityEngine.AndroidJavaClass jc;
     UnityEngine.AndroidJavaObject jo;
-    UnityEngine.AndroidJavaObject toastExample;
+    UnityEngine.AndroidJavaObject speechActivity;
     UnityEngine.AndroidJavaObject activityContext;
     
     bool GoogleASRResponse;
@@ -171,9 +171,9 @@ public class SpeechRecognition : UnityEngine.MonoBehaviour
             
             UnityEngine.Handheld.SetActivityIndicatorStyle( UnityEngine.AndroidActivityIndicatorStyle.Small );
             
-                if (toastExample != null)
+                if (speechActivity != null)
                 {
-                    stringToEdit = toastExample.Call<string>("getstr");
+                    stringToEdit = speechActivity.Call<string>("getstr");
                 }
                 
                 if (stringToEdit != null)
@@ -208,7 +208,7 @@ public class SpeechRecognition : UnityEngine.MonoBehaviour
                     {
                         GoogleASRStarted = false;
                         ASRLoadingStop();
-                        showRecordingPlane = false;;
+                        showRecordingPlane = false;
                         chatMessagesScript.SpeechRecognitionReceived(stringToEdit);
                         
                         currentASRInput = stringToEdit;
@@ -280,12 +280,12 @@ public class SpeechRecognition : UnityEngine.MonoBehaviour
                     
                     showRecordingPlane = true;
                     
-                    if (toastExample != null) toastExample.Dispose();
-                    toastExample = null;
+                    if (speechActivity != null) speechActivity.Dispose();
+                    speechActivity = null;
                     
                     GoogleASRStarted = true;
                     
-                    if (toastExample == null)
+                    if (speechActivity == null)
                     {
                         using (UnityEngine.AndroidJavaClass playerClass = new UnityEngine.AndroidJavaClass("com.unity3d.player.UnityPlayer"))
                         {
@@ -293,17 +293,17 @@ public class SpeechRecognition : UnityEngine.MonoBehaviour
                             activityContext = playerClass.GetStatic<UnityEngine.AndroidJavaObject>("currentActivity");
                         }
                         
-                        using (UnityEngine.AndroidJavaClass _toastExample = new UnityEngine.AndroidJavaClass("com.tilde.laura.SpeechRecognitionActivity"))
+                        using (UnityEngine.AndroidJavaClass speechActivityClass = new UnityEngine.AndroidJavaClass("com.tilde.laura.SpeechRecognitionActivity"))
                         {
-                            if(_toastExample != null)
+                            if(speechActivityClass != null)
                             {
-                                toastExample = _toastExample.CallStatic<UnityEngine.AndroidJavaObject>("instance");
-                                toastExample.Call("setContext", activityContext);
+                                speechActivity = speechActivityClass.CallStatic<UnityEngine.AndroidJavaObject>("instance");
+                                speechActivity.Call("setContext", activityContext);
                                 
                                 activityContext.Call("runOnUiThread", new UnityEngine.AndroidJavaRunnable(() =>
                                 {
-                                    toastExample.Call("initSpeech");
-                                    toastExample.Call("startGoogleASR", "1");
+                                    speechActivity.Call("initSpeech");
+                                    speechActivity.Call("startGoogleASR", "1");
                                 }));
                             }
                         }
@@ -337,27 +337,27 @@ public class SpeechRecognition : UnityEngine.MonoBehaviour
             UnityEngine.Rect recordStopButton = new UnityEngine.Rect(UnityEngine.Screen.width / 2 - size / 2, UnityEngine.Screen.height / 1.16f, size, size);
             if(UnityEngine.GUI.Button(recordStopButton, string.Empty, btnStyle))
             {
-                if (toastExample != null)
+                if (speechActivity != null)
                 {
-                    UnityEngine.AndroidJavaClass _toastExample = new UnityEngine.AndroidJavaClass("com.tilde.laura.SpeechRecognitionActivity");
+                    UnityEngine.AndroidJavaClass speechActivityClass = new UnityEngine.AndroidJavaClass("com.tilde.laura.SpeechRecognitionActivity");
                     
                     try
                     {
-                        if(_toastExample != null)
+                        if(speechActivityClass != null)
                         {
-                            toastExample.Dispose();
-                            toastExample = _toastExample.CallStatic<UnityEngine.AndroidJavaObject>("instance");
-                            toastExample.Call("setContext", activityContext);
+                            speechActivity.Dispose();
+                            speechActivity = speechActivityClass.CallStatic<UnityEngine.AndroidJavaObject>("instance");
+                            speechActivity.Call("setContext", activityContext);
                             
                             activityContext.Call("runOnUiThread", new UnityEngine.AndroidJavaRunnable(() =>
                             {
-                                toastExample.Call("startGoogleASR", "0");
+                                speechActivity.Call("startGoogleASR", "0");
                             }));
                         }
                     }
                     finally
                     {
-                        if (_toastExample != null) ((IDisposable)_toastExample).Dispose();
+                        if (speechActivityClass != null) speechActivityClass.Dispose();
                     }
                 }
             }
@@ -395,8 +395,8 @@ public class SpeechRecognition : UnityEngine.MonoBehaviour
         try // just in case GetData will fail for some reason
         {
             // Getting a AudioClip
-            float[] samples = new float[(audio.clip).samples * (audio.clip).channels];
-            (audio.clip).GetData(samples, 0);
+            float[] samples = new float[audio.clip.samples * audio.clip.channels];
+            audio.clip.GetData(samples, 0);
             byteSamples = ConvertFloatToByteArray(samples);
         }
         catch (Exception e)
@@ -414,8 +414,8 @@ public class SpeechRecognition : UnityEngine.MonoBehaviour
         // Uploading to server
         UnityEngine.WWWForm form = new UnityEngine.WWWForm();
         form.AddBinaryData("audio", byteSamples, "audio.wav", "audio/wav");
-        form.AddField("channels", (audio.clip).channels);
-        form.AddField("hz", (audio.clip).frequency);
+        form.AddField("channels", audio.clip.channels);
+        form.AddField("hz", audio.clip.frequency);
 
         UnityEngine.WWW www = new UnityEngine.WWW(globalScript.wsUrl + "SpeechToText.aspx", form);
         yield return www;
@@ -550,8 +550,7 @@ public class SpeechRecognition : UnityEngine.MonoBehaviour
             // cut unnecessary parts and float => byte data convert
             temp[i - start] = (short)(rawAudio[i] * rescaleFactor);
             
-            byte[] byteArr = new byte[2];
-            byteArr = BitConverter.GetBytes (temp [i - start]);
+            byte[] byteArr = BitConverter.GetBytes (temp [i - start]);
             byteArr.CopyTo (byteAudio, (i - start) * 2);
         }
         
