@@ -83,7 +83,7 @@ public class ChatMessages : MonoBehaviour {
   int frames = 0;
   int MiddleFrames = 0;
   string bone;
-  float xpseed;
+  float xspeed;
   float yspeed;
   float zspeed;
 
@@ -99,7 +99,7 @@ public class ChatMessages : MonoBehaviour {
   Transform camera1st;
   Transform mySpineBone;
   Transform myCamera;
-  bool VersionConstent = true;
+  bool VersionConsistent = true;
 
   [SerializeField]
   private SkinnedMeshRenderer reference;
@@ -148,15 +148,15 @@ public class ChatMessages : MonoBehaviour {
     Handheld.StartActivityIndicator();
     int emCount = 0;
     System.Collections.Generic.List<AudioClip> audioClips = new System.Collections.Generic.List<AudioClip>();
-    int a = 0;
+    int clipIndex = 0;
 
     for (var i = 0; i < files.Count; i++)
     {
 
       if (types[i] != "emo")
       {
-        int rrr = UnityEngine.Random.Range(0, 5000);
-        string fname = Application.persistentDataPath + "/test" + rrr.ToString() + ".wav";
+        int fileNumber = UnityEngine.Random.Range(0, 5000);
+        string fname = Application.persistentDataPath + "/test" + fileNumber.ToString() + ".wav";
         TTSObject.Call("talkToFile", files[i], fname, 0.9f);
 
         speakingToFile = true;
@@ -192,12 +192,12 @@ public class ChatMessages : MonoBehaviour {
         audioClips.Add(www.GetAudioClip(false, false, AudioType.WAV));
         File.Delete(fname);
         www.Dispose();
-        a++;
+        clipIndex++;
       }
       
 
     }
-    a = 0;
+    clipIndex = 0;
 
     Handheld.StopActivityIndicator();
     for (var i = 0; i < files.Count; i++)
@@ -205,9 +205,9 @@ public class ChatMessages : MonoBehaviour {
       if (stopAudioArray) yield break;
       if (types[i] != "emo")
       {
-        if (audioClips[a])
+        if (audioClips[clipIndex])
         {
-          audio.clip = audioClips[a];
+          audio.clip = audioClips[clipIndex];
           yield return StartCoroutine(speecherRTScript.SetSourceAndBuffering(audio));
           yield return new WaitForSeconds(0.5f);
           if (speecherRTScript.BufferReady && !audio.isPlaying)
@@ -215,7 +215,7 @@ public class ChatMessages : MonoBehaviour {
             yield return StartCoroutine(speecherRTScript.Play());
             while (audio.isPlaying) yield return null;
           }
-          a++;
+          clipIndex++;
         }
       }
       else
@@ -226,7 +226,7 @@ public class ChatMessages : MonoBehaviour {
         XmlElement root = emotion.DocumentElement;
         string emoType = String.Empty;
         string emoVol = String.Empty;
-        string duartion = String.Empty;
+        string duration = String.Empty;
         if (root.Attributes["type"] != null)
         {
           emoType = root.Attributes["type"].Value;
@@ -237,19 +237,19 @@ public class ChatMessages : MonoBehaviour {
         }
         if (root.Attributes["duration"] != null)
         {
-          duartion = root.Attributes["duration"].Value;
+          duration = root.Attributes["duration"].Value;
         }
-        if (emoVol == String.Empty && duartion == String.Empty)
+        if (emoVol == String.Empty && duration == String.Empty)
         {
           StartCoroutine(playEmoSeq0(emoType, "100", "-1.0"));
         }
-        else if (emoVol != String.Empty && duartion == String.Empty)
+        else if (emoVol != String.Empty && duration == String.Empty)
         {
           StartCoroutine(playEmoSeq0(emoType, emoVol, "-1.0"));
         }
-        else if (emoVol != String.Empty && duartion != String.Empty)
+        else if (emoVol != String.Empty && duration != String.Empty)
         {
-          StartCoroutine(playEmoSeq0(emoType, emoVol, duartion));
+          StartCoroutine(playEmoSeq0(emoType, emoVol, duration));
         }
       }
     }
@@ -465,8 +465,8 @@ public class ChatMessages : MonoBehaviour {
     AndroidJavaObject pm = jo.Call<AndroidJavaObject>("getPackageManager");
     AndroidJavaObject appInfo = pm.Call<AndroidJavaObject>("getPackageInfo", "com.caldelor.laura", 0);
 
-    int rrr = UnityEngine.Random.Range(0, 5000);
-    string fname = Application.persistentDataPath + "/test" + rrr.ToString() + ".mp3";
+    int fileNumber = UnityEngine.Random.Range(0, 5000);
+    string fname = Application.persistentDataPath + "/test" + fileNumber.ToString() + ".mp3";
     AudioPath = fname;
 
     if (TTSObject == null)
@@ -493,7 +493,7 @@ public class ChatMessages : MonoBehaviour {
       int prevVersionCode = PlayerPrefs.GetInt("PrevVersionCode");
       if (versionCode != prevVersionCode)
       {
-        VersionConstent = false;
+        VersionConsistent = false;
         PlayerPrefs.SetInt("PrevVersionCode", versionCode);
       }
     }
@@ -861,7 +861,7 @@ public class ChatMessages : MonoBehaviour {
     }
     yield return new WaitForSeconds(0);
   }
-  public IEnumerator playEmoSeq0(string anim, string vol = "100", string duaration = "-1.0")
+  public IEnumerator playEmoSeq0(string anim, string vol = "100", string duration = "-1.0")
   {
     if (anim == "listening")
       yield break;
@@ -903,8 +903,8 @@ public class ChatMessages : MonoBehaviour {
       }
       for (int it = playEmoSeqStartVal; it < anims.Count; it++)
       {
-        List<float> a = new List<float>();
-        a = anims[it];
+        List<float> frame = new List<float>();
+        frame = anims[it];
         int emoCount = 0;
 
 
@@ -913,27 +913,27 @@ public class ChatMessages : MonoBehaviour {
           if (j <= 11)//skip columns 12 and 13 that cause eyebrows to move
           {
             float p = (float.Parse(vol, CultureInfo.InvariantCulture) / 100);
-            skinnedMeshRenderer.SetBlendShapeWeight(emoCount, a[j] * p);
+            skinnedMeshRenderer.SetBlendShapeWeight(emoCount, frame[j] * p);
             emoCount++;
           }
           else
           {
-            moveBones1("Jaw", "Head 1", a[j], a[j + 1], a[j + 2], a[j + 3], a[j + 4], a[j + 5]);
+            moveBones1("Jaw", "Head 1", frame[j], frame[j + 1], frame[j + 2], frame[j + 3], frame[j + 4], frame[j + 5]);
           }
           if (audio.isPlaying)
             break;
         }
 
-        if (duaration == "-1.0")
+        if (duration == "-1.0")
         {
-          yield return new WaitForSeconds(a[0] - prevTime);
-          prevTime = a[0];
+          yield return new WaitForSeconds(frame[0] - prevTime);
+          prevTime = frame[0];
         }
         else{
-          float frameInterval = (float)(1.0 / ((float)anims.Count / float.Parse(duaration, CultureInfo.InvariantCulture)));           
-          float ratio = frameInterval / (a[0] - prevTime);
-          yield return new WaitForSeconds((a[0] - prevTime) * ratio);
-          prevTime = a[0];
+          float frameInterval = (float)(1.0 / ((float)anims.Count / float.Parse(duration, CultureInfo.InvariantCulture)));           
+          float ratio = frameInterval / (frame[0] - prevTime);
+          yield return new WaitForSeconds((frame[0] - prevTime) * ratio);
+          prevTime = frame[0];
         }
       }
 
@@ -944,7 +944,7 @@ public class ChatMessages : MonoBehaviour {
     }
     anims.Clear();
   }
-  public IEnumerator playEmoSeq(string anim, string vol = "100", string duaration = "-1.0")
+  public IEnumerator playEmoSeq(string anim, string vol = "100", string duration = "-1.0")
   {
     Debug.Log("playing emos");
     int run = ++playEmoSeqRun;
@@ -980,8 +980,8 @@ public class ChatMessages : MonoBehaviour {
       playEmoSeqIterator = playEmoSeqStartVal;
       while (playEmoSeqIterator < animationList.Count && run == playEmoSeqRun)
       {
-        List<float> a = new List<float>();
-        a = animationList[playEmoSeqIterator];
+        List<float> frame = new List<float>();
+        frame = animationList[playEmoSeqIterator];
         int emoCount = 0;
         if (EmotionFinished)
         {
@@ -990,20 +990,20 @@ public class ChatMessages : MonoBehaviour {
             if (j <= 11)//skip columns 12 and 13 that cause eyebrows to move
             {
               float p = (float.Parse(vol, CultureInfo.InvariantCulture) / 100);
-              skinnedMeshRenderer.SetBlendShapeWeight(emoCount, a[j] * p);
+              skinnedMeshRenderer.SetBlendShapeWeight(emoCount, frame[j] * p);
               emoCount++;
             }
             else
             {
-              moveBones1("Jaw", "Head 1", a[j], a[j + 1], a[j + 2], a[j + 3], a[j + 4], a[j + 5]);
+              moveBones1("Jaw", "Head 1", frame[j], frame[j + 1], frame[j + 2], frame[j + 3], frame[j + 4], frame[j + 5]);
             }
             if (audio.isPlaying)
               break;
           }
-          if (duaration == "-1.0")
+          if (duration == "-1.0")
           {
-            yield return new WaitForSeconds(a[0] - prevTime);
-            prevTime = a[0];
+            yield return new WaitForSeconds(frame[0] - prevTime);
+            prevTime = frame[0];
           }
           else
           {
@@ -1011,10 +1011,10 @@ public class ChatMessages : MonoBehaviour {
             // each second with 24 animation frames. 
             // So if you want speech to last 5 seconds instead of 11, 
             // you need animation frames not with the difference of 1/24 seconds, but with the difference of 1/24 seconds * 24 frames / 5 seconds.
-            float frameInterval = (float)(1.0 / ((float)animationList.Count / float.Parse(duaration, CultureInfo.InvariantCulture)));
-            float ratio = frameInterval / (a[0] - prevTime);
-            yield return new WaitForSeconds((a[0] - prevTime) * ratio);
-            prevTime = a[0];
+            float frameInterval = (float)(1.0 / ((float)animationList.Count / float.Parse(duration, CultureInfo.InvariantCulture)));
+            float ratio = frameInterval / (frame[0] - prevTime);
+            yield return new WaitForSeconds((frame[0] - prevTime) * ratio);
+            prevTime = frame[0];
           }
         }
         if (run == playEmoSeqRun) playEmoSeqIterator++;
@@ -1025,29 +1025,29 @@ public class ChatMessages : MonoBehaviour {
         StartCoroutine(playEmoSeq("Idle", "100", "-1.0"));
     }
   }
-  IEnumerator moveBonesForTime(string bone, float xpseed, float yspeed, float zspeed, float duration)
+  IEnumerator moveBonesForTime(string bone, float xspeed, float yspeed, float zspeed, float duration)
   {
     Debug.Log("move bones for time");
     float start = Time.deltaTime;
     int i = 10000;
     for (int half = i / 2; i > half; i--)
     {
-      moveBones(bone, xpseed, yspeed, zspeed);
+      moveBones(bone, xspeed, yspeed, zspeed);
     }
     for (; i > 0; i--)
     {
-      moveBones(bone, xpseed * -1, yspeed * -1, zspeed * -1);
+      moveBones(bone, xspeed * -1, yspeed * -1, zspeed * -1);
     }
     yield return new WaitForSeconds(0);
   }
 
-  void setAnimation(string bne, int frmes = 150, int halfFrames = 75, float xps = 0f, float yps = 0f, float zps = 0f)
+  void setAnimation(string boneName, int frameCount = 150, int halfFrames = 75, float xps = 0f, float yps = 0f, float zps = 0f)
   {
     Debug.Log("set anim");
-    bone = bne;
-    frames = frmes;
+    bone = boneName;
+    frames = frameCount;
     MiddleFrames = halfFrames;
-    xpseed = xps;
+    xspeed = xps;
     yspeed = yps;
     zspeed = zps;
 
@@ -1182,7 +1182,7 @@ public class ChatMessages : MonoBehaviour {
           System.Diagnostics.Process.GetCurrentProcess().Kill();
         }
       }
-      if (firstRun == 0 || !chatUserId.Contains("user") || !VersionConstent)
+      if (firstRun == 0 || !chatUserId.Contains("user") || !VersionConsistent)
       {
         System.Diagnostics.Process.GetCurrentProcess().Kill();
       }
@@ -1363,8 +1363,8 @@ public class ChatMessages : MonoBehaviour {
         AddChatMessage(sayings[rand0], "laura");
         scrollPosition.y = Mathf.Infinity;
 
-        int rrr = UnityEngine.Random.Range(0, 5000);
-        string fname = Application.persistentDataPath + "/test" + rrr.ToString() + ".mp3";
+        int fileNumber = UnityEngine.Random.Range(0, 5000);
+        string fname = Application.persistentDataPath + "/test" + fileNumber.ToString() + ".mp3";
         string provider = TTSObject.Call<string>("getProvider");
         if (provider.ToLower().Equals("com.google.android.tts"))
         {
@@ -1488,20 +1488,20 @@ public class ChatMessages : MonoBehaviour {
 
     string[] splitted = text.Split(Endings, System.StringSplitOptions.RemoveEmptyEntries);
     int tempSize = 0;
-    string text2 = string.Empty;
+    string chunk = string.Empty;
     for (int cnt = 0; cnt < splitted.Length; cnt++)
     {
-      text2 = text2 + splitted[cnt] + " ";
+      chunk = chunk + splitted[cnt] + " ";
       if (cnt == splitted.Length - 1)
       {
-        list.Add(text2);
-        text2 = string.Empty;
+        list.Add(chunk);
+        chunk = string.Empty;
 
       }
-      else if ((text2.Length + splitted[cnt + 1].Length) > chunkSize)
+      else if ((chunk.Length + splitted[cnt + 1].Length) > chunkSize)
       {
-        list.Add(text2);
-        text2 = string.Empty;
+        list.Add(chunk);
+        chunk = string.Empty;
       }
 
     }
@@ -1544,8 +1544,8 @@ public class ChatMessages : MonoBehaviour {
     bool EnglishOnly = true;
     bool LenghtUnder96 = true;
 
-    List<string> text2 = new List<string>();
-    List<string> lang2 = new List<string>();
+    List<string> chunkTexts = new List<string>();
+    List<string> chunkLangs = new List<string>();
 
     for (var i = 0; i < text.Count; i++)
     {
@@ -1556,36 +1556,36 @@ public class ChatMessages : MonoBehaviour {
       {
         if (chunks[j].Length > 0)
         {
-          text2.Add(chunks[j]);
-          lang2.Add(langA[i]);
+          chunkTexts.Add(chunks[j]);
+          chunkLangs.Add(langA[i]);
         }
       }
     }
 
     string voiceTTS = "G";
-    AudioClip[] audioClips = new AudioClip[text2.Count];
-    string[] audioFiles = new string[text2.Count];
-    int a0 = 0;
+    AudioClip[] audioClips = new AudioClip[chunkTexts.Count];
+    string[] audioFiles = new string[chunkTexts.Count];
+    int clipIndex = 0;
     int emCount = 0;
     string times = string.Empty;
-    for (var i = 0; i < text2.Count; i++)
+    for (var i = 0; i < chunkTexts.Count; i++)
     {
-      if (lang2[i] != "emo")
+      if (chunkLangs[i] != "emo")
       {
 
-        if (text2[i].Length > 0)
+        if (chunkTexts[i].Length > 0)
         {
           Handheld.StartActivityIndicator();
           sendingToBotService = true;
-          string lang = lang2[i];
+          string lang = chunkLangs[i];
           boardScript.HideMessage();
           timer = 0f;
-          if (text2[i] == string.Empty)
+          if (chunkTexts[i] == string.Empty)
           {
             sendingToBotService = false;
             yield break;
           }
-          string trimText = text2[i];
+          string trimText = chunkTexts[i];
           if (trimText.Length > 96)
           {
             trimText = trimText.Remove(96, trimText.Length - 96);
@@ -1627,7 +1627,7 @@ public class ChatMessages : MonoBehaviour {
           }
 
           AdvWWW www = null;
-          WWW www0 = null;
+          WWW localWww = null;
 
           if (!hasLocalAudio)
           {
@@ -1635,7 +1635,7 @@ public class ChatMessages : MonoBehaviour {
           }
           else
           {
-            www0 = new WWW(uri);
+            localWww = new WWW(uri);
           }
           if (!hasLocalAudio)
           {
@@ -1646,10 +1646,10 @@ public class ChatMessages : MonoBehaviour {
                 times += Math.Round(www.getPassedTime(), 2) + ", ";
                 animationList.Clear();
                 
-                audioClips[a0] = www.GetAudio(voiceTTS);
+                audioClips[clipIndex] = www.GetAudio(voiceTTS);
                 www.Dispose();
                 Handheld.StopActivityIndicator();
-                a0++;
+                clipIndex++;
                 break;
               }
 
@@ -1681,10 +1681,10 @@ public class ChatMessages : MonoBehaviour {
           }
           else
           {
-            yield return www0;
+            yield return localWww;
             Handheld.StopActivityIndicator();
 
-            if (www0.error == null)
+            if (localWww.error == null)
             {
               animationList.Clear();
 
@@ -1692,46 +1692,46 @@ public class ChatMessages : MonoBehaviour {
               {
                 if (voiceTTS == "G")
                 {
-                  audioClips[a0] = www0.GetAudioClip(false, false, AudioType.MPEG);
+                  audioClips[clipIndex] = localWww.GetAudioClip(false, false, AudioType.MPEG);
                 }
                 else
                 {
-                  audioClips[a0] = www0.GetAudioClip(false, false, AudioType.WAV);
+                  audioClips[clipIndex] = localWww.GetAudioClip(false, false, AudioType.WAV);
                 }
               }
               else
               {
-                audioClips[a0] = www0.GetAudioClip(false, true);
+                audioClips[clipIndex] = localWww.GetAudioClip(false, true);
               }
 
               if (!hasLocalAudio && !trimText.ToLower().Contains("celsius"))
               {
-                SavWav.Save(prepareFileName(trimText) + ".wav", audioClips[a0]);
+                SavWav.Save(prepareFileName(trimText) + ".wav", audioClips[clipIndex]);
               }
-              a0++;
+              clipIndex++;
             }
             else
             {
               sendingToBotService = false;
               boardScript.ShowMessage("Ooops.. I lost my voice...");
-              Debug.LogError(www0.error);
+              Debug.LogError(localWww.error);
             }
-            www0.Dispose();
+            localWww.Dispose();
           }
         }
       }
     }
 
-    int j0 = 0;
-    for (var i = 0; i < text2.Count; i++)
+    int playIndex = 0;
+    for (var i = 0; i < chunkTexts.Count; i++)
     {
       if (!stopAudioArray)
       {
-        if (lang2[i] != "emo")
+        if (chunkLangs[i] != "emo")
         {
-          if (audioClips[j0])
+          if (audioClips[playIndex])
           {
-            audio.clip = audioClips[j0];
+            audio.clip = audioClips[playIndex];
             yield return StartCoroutine(speecherRTScript.SetSourceAndBuffering(audio));
             yield return new WaitForSeconds(0.5f);
             if (speecherRTScript.BufferReady && !audio.isPlaying)
@@ -1742,17 +1742,17 @@ public class ChatMessages : MonoBehaviour {
             }
 
           }
-          j0++;
+          playIndex++;
         }
         else
         {
           emCount++;
           XmlDocument emotion = new XmlDocument();
-          emotion.LoadXml(String.Format("<{0}/>", text2[i]));
+          emotion.LoadXml(String.Format("<{0}/>", chunkTexts[i]));
           XmlElement root = emotion.DocumentElement;
           string emoType = String.Empty;
           string emoVol = String.Empty;
-          string duartion = String.Empty;
+          string duration = String.Empty;
           if (root.Attributes["type"] != null)
           {
             emoType = root.Attributes["type"].Value;
@@ -1763,19 +1763,19 @@ public class ChatMessages : MonoBehaviour {
           }
           if (root.Attributes["duration"] != null)
           {
-            duartion = root.Attributes["duration"].Value;
+            duration = root.Attributes["duration"].Value;
           }
-          if (emoVol == String.Empty && duartion == String.Empty)
+          if (emoVol == String.Empty && duration == String.Empty)
           {
             StartCoroutine(playEmoSeq0(emoType, "100", "-1.0"));
           }
-          else if (emoVol != String.Empty && duartion == String.Empty)
+          else if (emoVol != String.Empty && duration == String.Empty)
           {
             StartCoroutine(playEmoSeq0(emoType, emoVol, "-1.0"));
           }
-          else if (emoVol != String.Empty && duartion != String.Empty)
+          else if (emoVol != String.Empty && duration != String.Empty)
           {
-            StartCoroutine(playEmoSeq0(emoType, emoVol, duartion));
+            StartCoroutine(playEmoSeq0(emoType, emoVol, duration));
           }
         }
 
@@ -1786,7 +1786,7 @@ public class ChatMessages : MonoBehaviour {
       }
     }
     StartCoroutine(PlaySilence());
-    text2.Clear();
+    chunkTexts.Clear();
     System.Array.Clear(audioClips, 0, audioClips.Length);
 
     stopAudioArray = false;
@@ -1810,12 +1810,12 @@ public class ChatMessages : MonoBehaviour {
   void PlaySound(string text, string lang = "en")
   {
     Debug.Log("play sound");
-    List<string> text3 = new List<string>();
-    List<string> lang3 = new List<string>();
+    List<string> texts = new List<string>();
+    List<string> langs = new List<string>();
 
-    text3.Add(text);
-    lang3.Add(lang);
-    StartCoroutine(PlaySoundArray(text3, lang3, 1));
+    texts.Add(text);
+    langs.Add(lang);
+    StartCoroutine(PlaySoundArray(texts, langs, 1));
   }
 
   IEnumerator PlayClip(string clipName, bool animation = true)
@@ -2076,8 +2076,8 @@ public class ChatMessages : MonoBehaviour {
       GoogleAnalytics.instance.LogScreen("LauraApp-ANDROID-v4-2");
     }
 
-    List<string> text3 = new List<string>();
-    List<string> lang3 = new List<string>();
+    List<string> texts = new List<string>();
+    List<string> langs = new List<string>();
 
     string prepared = PrepareString(question.Trim()).Trim();
     if (string.IsNullOrEmpty(question.Trim()) && string.IsNullOrEmpty(prepared))
@@ -2263,7 +2263,7 @@ public class ChatMessages : MonoBehaviour {
       XmlElement root = transXml.DocumentElement;
       string emoType = String.Empty;
       string emoVol = String.Empty;
-      string duartion = String.Empty;
+      string duration = String.Empty;
       if (root.Attributes["type"] != null)
       {
         emoType = root.Attributes["type"].Value;
@@ -2274,10 +2274,10 @@ public class ChatMessages : MonoBehaviour {
       }
       if (root.Attributes["duration"] != null)
       {
-        duartion = root.Attributes["duration"].Value;
+        duration = root.Attributes["duration"].Value;
       }
    
-      innerXML = innerXML.Replace(transPart[0], String.Format("[emo type=\"{0}\" duration=\"{1}\" vol=\"{2}\"]", emoType,duartion, emoVol));
+      innerXML = innerXML.Replace(transPart[0], String.Format("[emo type=\"{0}\" duration=\"{1}\" vol=\"{2}\"]", emoType,duration, emoVol));
     }
 
     string[] exitPart = GetStringInBetween("<exit", " />", innerXML, true, true);
@@ -2342,51 +2342,51 @@ public class ChatMessages : MonoBehaviour {
     }
 
     string[] splittedAnswer = botAnswer.Split(new char[] { '[', ']' });
-    List<string> temp0 = new List<string>();
+    List<string> answerParts = new List<string>();
     for (var i = 0; i < splittedAnswer.Length; i++)
     {
       if (splittedAnswer[i].ToString().Trim().Length > 1)
       {
-        temp0.Add(splittedAnswer[i]);
+        answerParts.Add(splittedAnswer[i]);
         
       }
     }
 
-    for (var i = 0; i < temp0.Count; i++)
+    for (var i = 0; i < answerParts.Count; i++)
     {
 
-      string ans = temp0[i];
+      string ans = answerParts[i];
       string langu = "en";
       if (ans.ToLower().Contains("emo type="))
       {
-        lang3.Add("emo");
+        langs.Add("emo");
         botAnswer = botAnswer.Replace(ans, string.Empty);
         
-        text3.Add(ans);
+        texts.Add(ans);
       }
       else if (ans == "tts lang")
       {
         botAnswer = botAnswer.Replace(ans, string.Empty);
-        ans = temp0[i + 2];
-        langu = temp0[i + 1];
+        ans = answerParts[i + 2];
+        langu = answerParts[i + 1];
         i = i + 2;
         botAnswer = botAnswer.Replace("[" + langu + "]", string.Empty);
-        text3.Add(ans);
+        texts.Add(ans);
         if (ContainsEmotion(ans))
         {
-          lang3.Add("emo");
+          langs.Add("emo");
         }
         else
         {
           if (langu == "eng")
             langu = "en";
-          lang3.Add(langu);
+          langs.Add(langu);
         }
       }
       else
       {
-        lang3.Add("en");
-        text3.Add(ans);
+        langs.Add("en");
+        texts.Add(ans);
       }
     }
     www.Dispose();
@@ -2397,7 +2397,7 @@ public class ChatMessages : MonoBehaviour {
 
     string[] splittedSentences = botAnswer.Split(new char[] { '\n' });
 
-    int cntSplitted = temp0.Count;
+    int cntSplitted = answerParts.Count;
     int splittedSentencesCounter = 0;
     while (splittedSentencesCounter < splittedSentences.Count())
     {
@@ -2418,17 +2418,17 @@ public class ChatMessages : MonoBehaviour {
       string provider = TTSObject.Call<string>("getProvider");
       if (provider.ToLower().Equals("com.google.android.tts"))
       {
-        StartCoroutine(PlaySoundFromFileArray(text3, lang3));
+        StartCoroutine(PlaySoundFromFileArray(texts, langs));
       }
       else
       {
-        StartCoroutine(PlaySoundArray(text3, lang3, text3.Count));
+        StartCoroutine(PlaySoundArray(texts, langs, texts.Count));
       }
     }
     else 
     {
 
-      StartCoroutine(PlaySoundArray(text3, lang3, text3.Count));
+      StartCoroutine(PlaySoundArray(texts, langs, texts.Count));
     }
     scrollPosition.y = Mathf.Infinity;
     animationList.Clear();
@@ -2442,7 +2442,7 @@ public class ChatMessages : MonoBehaviour {
     XmlElement root = emotion.DocumentElement;
     string emoType = String.Empty;
     string emoVol = String.Empty;
-    string duartion = String.Empty;
+    string duration = String.Empty;
     if (root.Attributes["type"] != null)
     {
       emoType = root.Attributes["type"].Value;
@@ -2453,19 +2453,19 @@ public class ChatMessages : MonoBehaviour {
     }
     if (root.Attributes["duration"] != null)
     {
-      duartion = root.Attributes["duration"].Value;
+      duration = root.Attributes["duration"].Value;
     }
-    if (emoVol == String.Empty && duartion == String.Empty)
+    if (emoVol == String.Empty && duration == String.Empty)
     {
       StartCoroutine(playEmoSeq0(emoType, "100", "-1.0"));
     }
-    else if (emoVol != String.Empty && duartion == String.Empty)
+    else if (emoVol != String.Empty && duration == String.Empty)
     {
       StartCoroutine(playEmoSeq0(emoType, emoVol, "-1.0"));
     }
-    else if (emoVol != String.Empty && duartion != String.Empty)
+    else if (emoVol != String.Empty && duration != String.Empty)
     {
-      StartCoroutine(playEmoSeq0(emoType, emoVol, duartion));
+      StartCoroutine(playEmoSeq0(emoType, emoVol, duration));
     }
     yield return new WaitForSeconds(0.5f);
   }
