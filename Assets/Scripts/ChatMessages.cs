@@ -142,12 +142,12 @@ public class ChatMessages : MonoBehaviour {
     }
   }
 
-  IEnumerator PlaySoundFromFileArray(System.Collections.Generic.List<string> files, List<string> types)
+  IEnumerator PlaySoundFromFileArray(List<string> files, List<string> types)
   {
     stopAudioArray = false;
     Handheld.StartActivityIndicator();
     int emCount = 0;
-    System.Collections.Generic.List<AudioClip> audioClips = new System.Collections.Generic.List<AudioClip>();
+    List<AudioClip> audioClips = new List<AudioClip>();
     int clipIndex = 0;
 
     for (var i = 0; i < files.Count; i++)
@@ -161,8 +161,6 @@ public class ChatMessages : MonoBehaviour {
 
         speakingToFile = true;
 
-        FileInfo fi = new FileInfo(fname);
-        int c = 0;
         string status = "default";
 
         while (true)
@@ -174,7 +172,6 @@ public class ChatMessages : MonoBehaviour {
               break;
           }
           yield return new WaitForSeconds(0.1f);
-          c++;
         }
         TTSStatus = false;
 
@@ -264,8 +261,6 @@ public class ChatMessages : MonoBehaviour {
   IEnumerator PlaySoundFromFile(string file)
   {
     speakingToFile = true;
-    FileInfo fi = new FileInfo(file);
-    int c = 0;
     string status = "default";
     while (true)
     {
@@ -276,7 +271,6 @@ public class ChatMessages : MonoBehaviour {
           break;
       }
       yield return new WaitForSeconds(0.1f);
-      c++;
     }
     TTSStatus = false;
     WWW www = new WWW("file:///" + file);
@@ -289,8 +283,7 @@ public class ChatMessages : MonoBehaviour {
     }
     else
     {
-      AudioClip silence = www.GetAudioClip(false, false, AudioType.WAV);
-      audio.clip = silence;
+      audio.clip = www.GetAudioClip(false, false, AudioType.WAV);
       File.Delete(file);
 
       yield return StartCoroutine(speecherRTScript.SetSourceAndBuffering(audio));
@@ -361,13 +354,13 @@ public class ChatMessages : MonoBehaviour {
     mainCamera = GameObject.Find("Main Camera");
     backGround = GameObject.Find("Background");
     foreGround = GameObject.Find("Foreground");
-    meshRenderer = backGround.GetComponent<MeshRenderer>() as MeshRenderer;
+    meshRenderer = backGround.GetComponent<MeshRenderer>();
 
-    speecherScript = GetComponent<Speecher>() as Speecher;
-    speecherRTScript = GetComponent<SpeecherRT>() as SpeecherRT;
-    globalScript = GetComponent<Global>() as Global;
-    boardScript = GetComponent<InfoBoard>() as InfoBoard;
-    recognScript = GetComponent<SpeechRecognition>() as SpeechRecognition;
+    speecherScript = GetComponent<Speecher>();
+    speecherRTScript = GetComponent<SpeecherRT>();
+    globalScript = GetComponent<Global>();
+    boardScript = GetComponent<InfoBoard>();
+    recognScript = GetComponent<SpeechRecognition>();
     aboutTexture = Resources.Load("caldelor") as Texture;
     infoTexture = Resources.Load("info") as Texture;
     infoDownTexture = Resources.Load("info_down") as Texture;
@@ -618,7 +611,6 @@ public class ChatMessages : MonoBehaviour {
   void saveFaceState()
   {
     Debug.Log("move bones 1");
-    string a = string.Empty;
     savedFaceState = new Dictionary<string, List<Vector3>>();
     if (sortedSourceBones != null && sortedTargetBones != null)
     {
@@ -640,20 +632,16 @@ public class ChatMessages : MonoBehaviour {
   public void setBonesRotation2Zero()
   {
     Debug.Log("move bones 1");
-    string a = string.Empty;
     if (sortedSourceBones != null && sortedTargetBones != null)
     {
       for (int i = 0; i < sortedSourceBones.Count; i++)
       {
         Transform sourceBone = sortedSourceBones[i];
         Transform targetBone = sortedTargetBones[i];
-        Quaternion q = targetBone.transform.rotation;;
-        Vector3 boneRot = q.eulerAngles; ;
+        Vector3 boneRot = targetBone.transform.rotation.eulerAngles;
         Vector3 bonePos = targetBone.transform.position;
 
         List<Vector3> v = savedFaceState[sortedSourceBones[i].ToString()];
-        a += sortedSourceBones[i].ToString() + ":" + (sourceBone.rotation.eulerAngles.x - v[0].x) + ", " + (sourceBone.rotation.eulerAngles.y - v[0].y) + ", " + (sourceBone.rotation.eulerAngles.z - v[0].z) + ", \n";
-        a += (sourceBone.position.normalized.x - v[1].x) + ", " + (sourceBone.position.normalized.y - v[1].y) + ", " + (sourceBone.position.normalized.z - v[1].z) + ", \n";
 
         sourceBone.rotation = Quaternion.Euler(v[0].x, v[0].y, v[0].z);
         sourceBone.position = new Vector3(v[1].x, v[1].y, v[1].z);
@@ -725,7 +713,7 @@ public class ChatMessages : MonoBehaviour {
               }
               else
               {
-                xspeed = (float)((rot.x / moveToZeroLength) * -1);
+                xspeed = (rot.x / moveToZeroLength) * -1;
               }
             }
             if (rot.y > 0)
@@ -736,7 +724,7 @@ public class ChatMessages : MonoBehaviour {
               }
               else
               {
-                yspeed = (float)((rot.y / moveToZeroLength) * -1);
+                yspeed = (rot.y / moveToZeroLength) * -1;
               }
             }
             if (rot.z > 0)
@@ -747,7 +735,7 @@ public class ChatMessages : MonoBehaviour {
               }
               else
               {
-                zspeed = (float)((rot.z / moveToZeroLength) * -1);
+                zspeed = (rot.z / moveToZeroLength) * -1;
               }
             }
 
@@ -844,7 +832,6 @@ public class ChatMessages : MonoBehaviour {
   public IEnumerator playEmoSeq2Zero()
   {
     Debug.Log("playemo2Zero");
-    float prevTime = 0;
     for (int i = 0; i < 12; i++)
     {
       int emoCount = 0;
@@ -865,7 +852,6 @@ public class ChatMessages : MonoBehaviour {
   {
     if (anim == "listening")
       yield break;
-    int rrr = UnityEngine.Random.Range(0, 5000);
     
     playEmoSeqIterator = 0;
     animationList.Clear();
@@ -903,8 +889,7 @@ public class ChatMessages : MonoBehaviour {
       }
       for (int it = playEmoSeqStartVal; it < anims.Count; it++)
       {
-        List<float> frame = new List<float>();
-        frame = anims[it];
+        List<float> frame = anims[it];
         int emoCount = 0;
 
 
@@ -980,8 +965,7 @@ public class ChatMessages : MonoBehaviour {
       playEmoSeqIterator = playEmoSeqStartVal;
       while (playEmoSeqIterator < animationList.Count && run == playEmoSeqRun)
       {
-        List<float> frame = new List<float>();
-        frame = animationList[playEmoSeqIterator];
+        List<float> frame = animationList[playEmoSeqIterator];
         int emoCount = 0;
         if (EmotionFinished)
         {
@@ -1487,7 +1471,6 @@ public class ChatMessages : MonoBehaviour {
 
 
     string[] splitted = text.Split(Endings, System.StringSplitOptions.RemoveEmptyEntries);
-    int tempSize = 0;
     string chunk = string.Empty;
     for (int cnt = 0; cnt < splitted.Length; cnt++)
     {
@@ -1541,16 +1524,12 @@ public class ChatMessages : MonoBehaviour {
     Debug.Log("play sound array");
     stopAudioArray = false;
 
-    bool EnglishOnly = true;
-    bool LenghtUnder96 = true;
-
     List<string> chunkTexts = new List<string>();
     List<string> chunkLangs = new List<string>();
 
     for (var i = 0; i < text.Count; i++)
     {
 
-      string[] a = text[i].Split('\n');
       List<string> chunks = SplitIntoChunks(text[i], 96);
       for (int j = 0; j < chunks.Count; j++)
       {
@@ -1564,7 +1543,6 @@ public class ChatMessages : MonoBehaviour {
 
     string voiceTTS = "G";
     AudioClip[] audioClips = new AudioClip[chunkTexts.Count];
-    string[] audioFiles = new string[chunkTexts.Count];
     int clipIndex = 0;
     int emCount = 0;
     string times = string.Empty;
@@ -2146,7 +2124,7 @@ public class ChatMessages : MonoBehaviour {
     }
 
     double ran = UnityEngine.Random.Range(0, 100000000);
-    WWW www = new WWW(globalScript.wsUrl + "Chat.aspx?question=" + PrepareString(question) + "&user=" + chatUserId.Trim() + "&lat=" + latitude + "&long=" + longitude + "&appVersion=" + version.current.ToString() + "&random=" + ran.ToString() + "&itype="+confidence+"&platform="+Application.platform.ToString());
+    WWW www = new WWW(globalScript.wsUrl + "Chat.aspx?question=" + PrepareString(question) + "&user=" + chatUserId.Trim() + "&lat=" + latitude + "&long=" + longitude + "&appVersion=" + version.current + "&random=" + ran.ToString() + "&itype="+confidence+"&platform="+Application.platform.ToString());
 
     yield return www;
     if (www.error != null)
@@ -2159,7 +2137,7 @@ public class ChatMessages : MonoBehaviour {
 
     string botAnswer = string.Empty;
     XmlDocument respXml = new XmlDocument();
-    string example = "<?xml version='1.0'?><bot><user>user-00000000-0000-0000-0000-000000000000</user><response><bg img=\"literature.jpg\"/><tts lang=\"eng\">Translation: </tts> <tts lang='fr'>chien</tts> <emo type=\"Wink\"/></response></bot>";
+    // an answer: <?xml version='1.0'?><bot><user>user-00000000-0000-0000-0000-000000000000</user><response><bg img="literature.jpg"/><tts lang="eng">Translation: </tts> <tts lang='fr'>chien</tts> <emo type="Wink"/></response></bot>
     try
     {
       respXml.LoadXml(www.text);
@@ -2182,13 +2160,12 @@ public class ChatMessages : MonoBehaviour {
       yield break;
     }
 
-    XmlDocument emoXml = new XmlDocument();
     XmlDocument transXml = new XmlDocument();
 
     chatUserId = respXml.SelectSingleNode("//user").InnerText;
     PlayerPrefs.SetString("ChatUserID", chatUserId);
 
-    string innerXML = respXml.SelectSingleNode("//response").InnerXml.ToString();
+    string innerXML = respXml.SelectSingleNode("//response").InnerXml;
 
     innerXML = innerXML.Replace("\r\n", "\n");
     innerXML = innerXML.Replace("\\n", "\n");
@@ -2280,10 +2257,6 @@ public class ChatMessages : MonoBehaviour {
       innerXML = innerXML.Replace(transPart[0], String.Format("[emo type=\"{0}\" duration=\"{1}\" vol=\"{2}\"]", emoType,duration, emoVol));
     }
 
-    string[] exitPart = GetStringInBetween("<exit", " />", innerXML, true, true);
-
-    string[] emotionPart = GetStringInBetween("<emo", "/>", innerXML, true, true);
-
     bool localTTS = true;
     tempXML = innerXML;
 
@@ -2334,7 +2307,6 @@ public class ChatMessages : MonoBehaviour {
     globalScript.DebugLog(string.Format("question: {0}, answer: {1}", question, botAnswer));
 
     yield return new WaitForSeconds(1);
-    bool exit = false;
     if (botAnswer.Contains("[exit]"))
     {
       botAnswer = botAnswer.Replace("[exit]", string.Empty);
@@ -2345,7 +2317,7 @@ public class ChatMessages : MonoBehaviour {
     List<string> answerParts = new List<string>();
     for (var i = 0; i < splittedAnswer.Length; i++)
     {
-      if (splittedAnswer[i].ToString().Trim().Length > 1)
+      if (splittedAnswer[i].Trim().Length > 1)
       {
         answerParts.Add(splittedAnswer[i]);
         
@@ -2397,7 +2369,6 @@ public class ChatMessages : MonoBehaviour {
 
     string[] splittedSentences = botAnswer.Split(new char[] { '\n' });
 
-    int cntSplitted = answerParts.Count;
     int splittedSentencesCounter = 0;
     while (splittedSentencesCounter < splittedSentences.Count())
     {
@@ -2411,8 +2382,6 @@ public class ChatMessages : MonoBehaviour {
     }
 
     stopAudioArray = false;
-    int rrr = UnityEngine.Random.Range(0, 5000);
-    string fname = Application.persistentDataPath + "/test" + rrr.ToString() + ".wav";
     if (localTTS)
     {
       string provider = TTSObject.Call<string>("getProvider");
