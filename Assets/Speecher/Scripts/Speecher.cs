@@ -58,7 +58,7 @@ public class Speecher : MonoBehaviour {
 	
 
 	private int StoreBoneState = 0;
-	private bool InitComplelete = false;
+	private bool InitComplete = false;
 	
 	private ScriptArray AnimationCurves;
 	public ScriptArray _bones = new ScriptArray();
@@ -337,10 +337,8 @@ public class Speecher : MonoBehaviour {
 	
 	public virtual void AddExtAnimation (object StackPos,string AName) {
 		if(AName!=string.Empty) {
-			var SS = (ScriptArray)null;
-			AnimationState AS;
-			foreach (AnimationState iAS in animation) {
-				AS = iAS;
+			ScriptArray SS = null;
+			foreach (AnimationState AS in animation) {
 				if(AS.name==AName) {		
 					SS=(ScriptArray)SpeechStack[(int)StackPos];
 					SS[8] = AS;
@@ -352,9 +350,7 @@ public class Speecher : MonoBehaviour {
 	
 	public virtual void SetExtAnimation (object AName) {
 		if(!string.Empty.Equals(AName)) {
-			AnimationState AS;
-			foreach (AnimationState iAS in animation) {
-				AS = iAS;
+			foreach (AnimationState AS in animation) {
 				if(Equals(AS.name,AName)) { 
 					ExtAnimation = AS;
 				}
@@ -439,7 +435,7 @@ public class Speecher : MonoBehaviour {
 	
 	public virtual int NewSpeechStack (object Name) {
 		var index = SpeechStack.length;
-		var SS = (ScriptArray)null;
+		ScriptArray SS = null;
 		if(ShowDebugLog) Debug.Log("NewSpeechStack("+Name+") index = "+index);
 		
 		SpeechStack[index] = new ScriptArray();
@@ -467,12 +463,12 @@ public class Speecher : MonoBehaviour {
 	public virtual void AddKeyToStack (int StackPos,float _time,object phoneme,int trak,object OnlyBoneN) {
 	
 		var track = trak+1;
-		var SS = (ScriptArray)null;
+		ScriptArray SS = null;
 		SS = (ScriptArray)SpeechStack[StackPos];
 		var SSTrack = (ScriptArray)SS[track];
 		var index = SSTrack.length;
 		
-		var SSTrackKey = (ScriptArray)null;
+		ScriptArray SSTrackKey = null;
 		
 		SSTrack[index] = new ScriptArray();
 		SSTrackKey = (ScriptArray)SSTrack[index];
@@ -492,9 +488,9 @@ public class Speecher : MonoBehaviour {
 		
 		SpeechReset();
 
-		var SS=(ScriptArray)null;
-		var SS2=(ScriptArray)null;
-		var SS3=(ScriptArray)null;
+		ScriptArray SS = null;
+		ScriptArray SS2 = null;
+		ScriptArray SS3 = null;
 		
 		for ( var track = 1; track < 6; track++ ) {	
 		
@@ -523,12 +519,12 @@ public class Speecher : MonoBehaviour {
 			var bone = obj;
 			var path = string.Empty;
 			
-			bone = (GameObject)bone.transform.parent.gameObject;
+			bone = bone.transform.parent.gameObject;
 			while (bone.transform.parent != null) 	{
 				path = "/" + bone.name + path;
-				bone = (GameObject)bone.transform.parent.gameObject;
+				bone = bone.transform.parent.gameObject;
 			}
-			path = path = "/" + bone.name + path + "/";
+			path = "/" + bone.name + path + "/";
 			if(ShowDebugLog) Debug.Log("Find Path "+path);
 			BoneRoot = path;
 		}
@@ -563,7 +559,7 @@ public class Speecher : MonoBehaviour {
 			BonesKeysRotation[i] = new ScriptArray();
 			BonesKeysPosition[i] = new ScriptArray();
 		}
-		InitComplelete = true;
+		InitComplete = true;
 	}
 	
 	
@@ -605,8 +601,7 @@ public class Speecher : MonoBehaviour {
 	// store bone clips to animation tracks
 	public virtual void StoreAnimationTrack () {
 	
-		foreach (AnimationState iAS2 in animation) {
-			var AS2 = iAS2;
+		foreach (AnimationState AS2 in animation) {
 			if(((IList)TrackName).Contains(AS2.name)) {
 				animation.RemoveClip(AS2.name);	
 			}
@@ -669,7 +664,7 @@ public class Speecher : MonoBehaviour {
 		
 		if((_time>-1)&&(phoneme>-1)) {
 			
-			_time/=30;
+			_time/=fps;
 	
 			var Bone = 0;
 			var CurvIndex = 0;
@@ -716,13 +711,13 @@ public class Speecher : MonoBehaviour {
 				if(ShowDebugLog) Debug.Log("Track = "+track+" ; Phoneme = "+phoneme+" ; OnlyBoneN = "+OnlyBoneN+" ; start = "+start+" ; end = "+end); 
 
 				
-			var track_ = (ScriptArray)null;
-			var Track = (ScriptArray)null;
-			var Bk = (AnimationCurve)null;	
-			var TrackTmpKeys = (ScriptArray)null;
+			ScriptArray track_ = null;
+			ScriptArray Track = null;
+			AnimationCurve Bk = null;	
+			ScriptArray TrackTmpKeys = null;
 			var TrackTmpPosition=Vector3.zero;
 			var TrackTmpRotation=Quaternion.identity;
-			var clip = (AnimationClip)null;
+			AnimationClip clip = null;
 			for(Bone=start;Bone<end;Bone++){
 				CurvIndex = 0;
 				 
@@ -755,7 +750,7 @@ public class Speecher : MonoBehaviour {
 				}
 					
 				for (var i=0;i<7;i++){	
-					clip = (AnimationClip)BonesAnimationClip[track];	
+					clip = BonesAnimationClip[track];	
 					track_ = (ScriptArray)AnimationCurves[track];
 					Track = (ScriptArray)track_[Bone];
 					Bk = (AnimationCurve)Track[i];
@@ -795,23 +790,23 @@ public class Speecher : MonoBehaviour {
 			
 			var index = 0;
 			
-			var ftmp = BitConverter.ToSingle(bytes, index);
+			var fileVersion = BitConverter.ToSingle(bytes, index);
 			index += 4;
 			
-			if(ftmp!=version) Debug.LogWarning("LoadBonesFile: Current script version is "+version+". File contain data from ver. "+(ftmp));
-			if(ShowDebugLog) Debug.Log("Version "+(ftmp));
+			if(fileVersion!=version) Debug.LogWarning("LoadBonesFile: Current script version is "+version+". File contain data from ver. "+(fileVersion));
+			if(ShowDebugLog) Debug.Log("Version "+(fileVersion));
 			
-			var BonesCount_ = (int)Mathf.RoundToInt(BitConverter.ToSingle(bytes, index));
+			var BonesCount_ = Mathf.RoundToInt(BitConverter.ToSingle(bytes, index));
 			index += 4;
 			
 			if(BonesCount_!=BonesCount) Debug.LogError("LoadBonesFile: Bones structure is not indetical. Project containt "+BonesCount+" _bones. In file "+BonesCount_+" _bones.");
 				
-			TrackLength = (int)Mathf.RoundToInt(BitConverter.ToSingle(bytes, index));
+			TrackLength = Mathf.RoundToInt(BitConverter.ToSingle(bytes, index));
 			index += 4;
 			
 
 			
-			if(ftmp>1){
+			if(fileVersion>1){
 			
 			byte bLen = 0;
 			var tmpBoneNames = new ScriptArray();
@@ -830,29 +825,27 @@ public class Speecher : MonoBehaviour {
 			}
 			
 		
-			var tmpBone = (GameObject)null;
+			GameObject tmpBone = null;
 			var tmpName = string.Empty;
 			
 			for(i=0;i<BonesCount;i++){
-				var temp_ = _bones[i];
-				var currentBone = (GameObject)temp_;	
-				if(!Equals(tmpBoneNames[i], (currentBone).name)){
-					Debug.LogWarning("Error in "+(i)+" bone. In file we found <"+tmpBoneNames[i]+">, but in script we have <"+(currentBone).name+">. Try to fix.....");
+				var currentBone = (GameObject)_bones[i];	
+				if(!Equals(tmpBoneNames[i], currentBone.name)){
+					Debug.LogWarning("Error in "+(i)+" bone. In file we found <"+tmpBoneNames[i]+">, but in script we have <"+currentBone.name+">. Try to fix.....");
 					var boneFound = false;
 					for(var u=0;u<BonesCount;u++){
-						var temp_2 = _bones[u];
-						var tmpBone2 = (GameObject)temp_2;
+						var tmpBone2 = (GameObject)_bones[u];
 						
-						if(Equals(tmpBoneNames[i], (tmpBone2).name)){
+						if(Equals(tmpBoneNames[i], tmpBone2.name)){
 							if(ShowBoneStructureOnLoad) Debug.Log("change from "+i+" to "+u);
 							if(ShowBoneStructureOnLoad) Debug.Log(localPath[i]+" > "+localPath[u]);
-							tmpName = (string)localPath[(int)i];
-							localPath[(int)i] = localPath[(int)u];
-							localPath[(int)u] = (string)tmpName;
+							tmpName = (string)localPath[i];
+							localPath[i] = localPath[u];
+							localPath[u] = tmpName;
 			
-							tmpBone = (GameObject)_bones[(int)i];
-							_bones[(int)i] = _bones[(int)u];
-							_bones[(int)u] = tmpBone;
+							tmpBone = (GameObject)_bones[i];
+							_bones[i] = _bones[u];
+							_bones[u] = tmpBone;
 							boneFound = true;
 							break;
 						} 
@@ -867,8 +860,8 @@ public class Speecher : MonoBehaviour {
 			
 			var TmpPos=Vector3.zero;
 			var TmpRot=Quaternion.identity;
-			var TmpKeysPos = (ScriptArray)null;
-			var TmpKeysRot = (ScriptArray)null;
+			ScriptArray TmpKeysPos = null;
+			ScriptArray TmpKeysRot = null;
 			
 			for ( i = 0; i < BonesCount; i++){
 				for ( var q = 0; q < TrackLength; q++){
@@ -882,19 +875,19 @@ public class Speecher : MonoBehaviour {
 					TmpPos=(Vector3)TmpKeysPos[q];
 					TmpRot=(Quaternion)TmpKeysRot[q];
 					
-					TmpPos.x = (float)BitConverter.ToSingle(bytes, index);
+					TmpPos.x = BitConverter.ToSingle(bytes, index);
 					index+=4;
-					TmpPos.y = (float)BitConverter.ToSingle(bytes, index);
+					TmpPos.y = BitConverter.ToSingle(bytes, index);
 					index+=4;
-					TmpPos.z = (float)BitConverter.ToSingle(bytes, index);
+					TmpPos.z = BitConverter.ToSingle(bytes, index);
 					index+=4;
-					TmpRot.x = (float)BitConverter.ToSingle(bytes, index);
+					TmpRot.x = BitConverter.ToSingle(bytes, index);
 					index+=4;
-					TmpRot.y = (float)BitConverter.ToSingle(bytes, index);
+					TmpRot.y = BitConverter.ToSingle(bytes, index);
 					index+=4;
-					TmpRot.z = (float)BitConverter.ToSingle(bytes, index);
+					TmpRot.z = BitConverter.ToSingle(bytes, index);
 					index+=4;
-					TmpRot.w = (float)BitConverter.ToSingle(bytes, index);
+					TmpRot.w = BitConverter.ToSingle(bytes, index);
 					index+=4;
 					
 					TmpKeysPos[q] = TmpPos;
@@ -947,9 +940,9 @@ public class Speecher : MonoBehaviour {
 			
 			var k = 0;
 			
-			var ftmp = BitConverter.ToSingle(data, index);
+			var fileVersion = BitConverter.ToSingle(data, index);
 			index += 4;
-			if(ftmp!=version) Debug.LogWarning("LoadVisemFile : Current script version is "+version+" . File contain data from ver. "+ftmp);
+			if(fileVersion!=version) Debug.LogWarning("LoadVisemFile : Current script version is "+version+" . File contain data from ver. "+fileVersion);
 			
 			var extAnimationLen = 0;
 			extAnimationLen = BitConverter.ToInt32(data, index);
@@ -988,12 +981,12 @@ public class Speecher : MonoBehaviour {
 							SoundID = BitConverter.ToInt32(data, index);
 							index+=4;
 							
-							AddKeyToStack(StackPosition,(int)PhonID,(int)Pos, 2, 0);
-							AddKeyToStack(StackPosition,(int)PhonID,(int)SoundID, 3, 0);
+							AddKeyToStack(StackPosition,PhonID,Pos, 2, 0);
+							AddKeyToStack(StackPosition,PhonID,SoundID, 3, 0);
 						} else {					
 						
-							if(k==0) AddKeyToStack(StackPosition,(int)PhonID,(int)Pos, 0, 0);
-							if(k==1) AddKeyToStack(StackPosition,(int)PhonID,(int)Pos, 1, 0);
+							if(k==0) AddKeyToStack(StackPosition,PhonID,Pos, 0, 0);
+							if(k==1) AddKeyToStack(StackPosition,PhonID,Pos, 1, 0);
 						}				
 					}
 			}
@@ -1022,7 +1015,7 @@ public class Speecher : MonoBehaviour {
 			SpeechStatment = 5;
 			var SS = (ScriptArray)SpeechStack[(int)StackPosition];
 		
-			SS[10] = (AudioClip)WavFile;
+			SS[10] = WavFile;
 			SpeechStack[(int)StackPosition] = SS;
 		
 			isLoadAudioFile = false;
@@ -1037,7 +1030,7 @@ public class Speecher : MonoBehaviour {
 		var LocalTmpKeys = Bones[0].transform.localRotation;
 	
 		var ks = new ScriptArray();
-		var h = (float)HeadRotationAngle;	
+		var h = HeadRotationAngle;	
 		
 		ks[0] = LocalTmpKeys*Quaternion.Euler(-h,0,0);
 		ks[1] = LocalTmpKeys*Quaternion.Euler(-h,0, h);
@@ -1051,7 +1044,7 @@ public class Speecher : MonoBehaviour {
 		
 		var br = Lips.Length + Face.Length;
 		if(ShowDebugLog) Debug.Log("************ Setup head rotation ************** bone= "+br);
-		var BonesKeysRotationLike = (ScriptArray)null;
+		ScriptArray BonesKeysRotationLike = null;
 
 		for (var i=0;i<ks.length;i++){ 
 			BonesKeysRotationLike=(ScriptArray)BonesKeysRotation[br];
@@ -1064,8 +1057,8 @@ public class Speecher : MonoBehaviour {
 	// Store bones position and rotation to array
 	public virtual void StoreBone (int k) {
 		if(k!=0) k--;
-		var TmpKeysPos = (ScriptArray)null;
-		var Bone = (GameObject)null;
+		ScriptArray TmpKeysPos = null;
+		GameObject Bone = null;
 		
 		for (var i=0;i<BonesCount;i++) {		
 			
@@ -1116,9 +1109,9 @@ public class Speecher : MonoBehaviour {
 		}
 
 		var track_= (ScriptArray)AnimationCurves[track];			
-		var Track =(ScriptArray)null;
-		var Bk = (AnimationCurve)null;
-		var clip = (AnimationClip)null;		
+		ScriptArray Track = null;
+		AnimationCurve Bk = null;
+		AnimationClip clip = null;		
 		
 		for(Bone=start;Bone<end;Bone++){
 			for (var i=0;i<7;i++){
@@ -1136,7 +1129,7 @@ public class Speecher : MonoBehaviour {
 				Track=(ScriptArray)track_[Bone];
 				Bk = (AnimationCurve)Track[i];			
 
-				clip = (AnimationClip)BonesAnimationClip[track];	
+				clip = BonesAnimationClip[track];	
 				clip.SetCurve((string)localPath[Bone], typeof(Transform), (string)localName[i], Bk);	
 				BonesAnimationClip[track] = clip;	
 			}				
@@ -1148,12 +1141,12 @@ public class Speecher : MonoBehaviour {
 	// move bone keys from one time to another on track
 	public virtual void MoveKey (float _from,float _time,int track) {
 		
-		_from/=30;
-		_time/=30;
+		_from/=fps;
+		_time/=fps;
 		var track_ = (ScriptArray)AnimationCurves[track];			
-		var Track = (ScriptArray)null;
-		var Bk = (AnimationCurve)null;
-		var clip = (AnimationClip)null;
+		ScriptArray Track = null;
+		AnimationCurve Bk = null;
+		AnimationClip clip = null;
 		
 		var Bone = 0;
 		var i = 0;
@@ -1194,7 +1187,7 @@ public class Speecher : MonoBehaviour {
 			}
 		
 			for (i=0;i<7;i++){	
-				clip = (AnimationClip)BonesAnimationClip[track];						
+				clip = BonesAnimationClip[track];						
 				track_ = (ScriptArray)AnimationCurves[track];			
 				Track=(ScriptArray)track_[Bone];
 				Bk = (AnimationCurve)Track[i];
@@ -1209,7 +1202,7 @@ public class Speecher : MonoBehaviour {
 	public virtual void AnimationCursor (float _time) {
 		Cursor = (int)_time;
 				
-		var frameTime=_time/30;
+		var frameTime=_time/fps;
 
 
 		if(animation.isPlaying) animation.Stop();
