@@ -21,7 +21,7 @@ public class SpeecherRT : MonoBehaviour {
     private float level;
     private int FirstPeak;
     private int FirstPeakSpectral;
-    private int PrevPhoeneme;
+    private int PrevPhoneme;
     private bool ShowDebugLog;
     public IEnumerator SetSourceAndBuffering(AudioSource ASource) {
         SpeecherScript.SpeechReset();
@@ -71,7 +71,7 @@ public class SpeecherRT : MonoBehaviour {
         audio.Pause();
     }
     public void Start(){
-        SpeecherScript = (Speecher)(object)GetComponent("Speecher");
+        SpeecherScript = (Speecher)GetComponent("Speecher");
         PreparePhonemes();
     }
     private AudioSource RefASource;
@@ -87,16 +87,16 @@ public class SpeecherRT : MonoBehaviour {
                     AutoKeysIndex = CurPos;
                     int PrevPhRepl = -1;
                     Array PhPosResult = GetPhonemeAtPosition(AutoKeysIndex);
-                    if(RuntimeServices.UnboxInt32(PhPosResult[0]) == PrevPhoeneme && PhPosResult.length > 1) PhPosResult[0] = GetPhonemesBigger(RuntimeServices.UnboxInt32(PhPosResult[0]),RuntimeServices.UnboxInt32(PhPosResult[1]));
-                    if(RuntimeServices.UnboxInt32(PhPosResult[0]) == 6 && PrevPhoeneme == 6) {
+                    if(RuntimeServices.UnboxInt32(PhPosResult[0]) == PrevPhoneme && PhPosResult.length > 1) PhPosResult[0] = GetPhonemesBigger(RuntimeServices.UnboxInt32(PhPosResult[0]),RuntimeServices.UnboxInt32(PhPosResult[1]));
+                    if(RuntimeServices.UnboxInt32(PhPosResult[0]) == 6 && PrevPhoneme == 6) {
                         PhPosResult[0] = 7; PrevPhRepl = 6;
                     }else{
                         PrevPhRepl = RuntimeServices.UnboxInt32(PhPosResult[0]);
                     }
-                    if(RuntimeServices.UnboxInt32(PhPosResult[0]) == PrevPhoeneme){
-                        PhPosResult[0] = -1; PrevPhRepl = PrevPhoeneme;
+                    if(RuntimeServices.UnboxInt32(PhPosResult[0]) == PrevPhoneme){
+                        PhPosResult[0] = -1; PrevPhRepl = PrevPhoneme;
                     }
-                    if(PrevPhRepl > -1) PrevPhoeneme = PrevPhRepl; else PrevPhoeneme = RuntimeServices.UnboxInt32(PhPosResult[0]);
+                    if(PrevPhRepl > -1) PrevPhoneme = PrevPhRepl; else PrevPhoneme = RuntimeServices.UnboxInt32(PhPosResult[0]);
                     EmotionLevelPeak = FirstPeak * FirstPeakSpectral;
                     if(AutoKeysIndex < Frames - 5 && OldEmotionLevelPeak0 < OldEmotionLevelPeak1 && OldEmotionLevelPeak1 > EmotionLevelPeak){
                         if(Mimic_animation) AddFaceEmotion(AutoKeysIndex-1,OldEmotionLevelPeak1);
@@ -190,14 +190,14 @@ public class SpeecherRT : MonoBehaviour {
             float si = 0;
             int i;
             level = 0;
-            float[] spectrum = new float[256];
+            float[] spectrum = new float[Samples];
             audio.GetSpectrumData(spectrum, 0, FFTWindow.Blackman);
-            for(i = 0; i < 256; i++) if(spectrum[i] > level) level = spectrum[i];
+            for(i = 0; i < Samples; i++) if(spectrum[i] > level) level = spectrum[i];
             if(level > 0.0001f){
             float Kspectrum = 100/level;
             string s = string.Empty;
-            for(i = 0; i < 256; i++) spectrum[i] = Mathf.RoundToInt(spectrum[i] * Kspectrum);
-            Array buffSpectrum = Smooth((Array)spectrum,5);
+            for(i = 0; i < Samples; i++) spectrum[i] = Mathf.RoundToInt(spectrum[i] * Kspectrum);
+            Array buffSpectrum = Smooth(spectrum,5);
             buffSpectrum = Smooth(buffSpectrum,5);
             Array OnlySpectrum = buffSpectrum.Concat(new int[1]);
             for(i = 0; i < OnlySpectrum.length; i++) OnlySpectrum[i] = Mathf.RoundToInt(RuntimeServices.UnboxSingle(OnlySpectrum[i]));
@@ -455,8 +455,7 @@ public class SpeecherRT : MonoBehaviour {
             }
         }
         int i1 = 0;
-        Array _MaxPeaks = Get_Firsts_MaxPeaks(15);
-        RequestPeaks = _MaxPeaks;
+        RequestPeaks = Get_Firsts_MaxPeaks(15);
         if(Seq.length == 0){
             i1 = SimplePhonemeFind(RequestPeaks,-1);
             if(i1 != -1) Seq.push(i1);
@@ -531,32 +530,31 @@ public class SpeecherRT : MonoBehaviour {
         DebugLog("SimplePhoneme delta "+delta1+" ; "+delta2+" ; "+delta3);
         DebugLog("SimplePhoneme StopFunction "+StopFunction);
         if(!StopFunction){
-            int tesmp1;
-            int tesmp2;
-            int tesmp3;
-            int tesmp4;
+            int firstLevel;
+            int secondLevel;
+            int thirdLevel;
+            int fourthLevel;
             int temp;
-            tesmp1 = RuntimeServices.UnboxInt32(spec[0]);
-            tesmp2 = RuntimeServices.UnboxInt32(spec[1]);
-            tesmp3 = RuntimeServices.UnboxInt32(spec[2]);
-            tesmp4 = RuntimeServices.UnboxInt32(spec[3]);
-            temp = 0;
-            temp = Mathf.Abs(tesmp2-tesmp3);
-            if(fourth < 10 && delta3 < 3 && delta1 > delta3 && delta2 > delta3 && tesmp1 > 50 && temp < 30) ret = 5;
-            if(delta1 >= (delta2-1) & delta1 <= (delta2+1) && delta2 >= (delta3-1) && delta2 <= (delta3+1) && tesmp1 > tesmp2 && tesmp2 > tesmp3 && tesmp3 > tesmp4) ret = 19;
-            int testin = (tesmp1 - tesmp3) / (fourth-first) * (fourth - second) + tesmp3;
+            firstLevel = RuntimeServices.UnboxInt32(spec[0]);
+            secondLevel = RuntimeServices.UnboxInt32(spec[1]);
+            thirdLevel = RuntimeServices.UnboxInt32(spec[2]);
+            fourthLevel = RuntimeServices.UnboxInt32(spec[3]);
+            temp = Mathf.Abs(secondLevel-thirdLevel);
+            if(fourth < 10 && delta3 < 3 && delta1 > delta3 && delta2 > delta3 && firstLevel > 50 && temp < 30) ret = 5;
+            if(delta1 >= (delta2-1) & delta1 <= (delta2+1) && delta2 >= (delta3-1) && delta2 <= (delta3+1) && firstLevel > secondLevel && secondLevel > thirdLevel && thirdLevel > fourthLevel) ret = 19;
+            int testin = (firstLevel - thirdLevel) / (fourth-first) * (fourth - second) + thirdLevel;
             testin = Mathf.RoundToInt(testin/10)*10;
-            if(ret == 5 || (delta1 > 1 && delta1 < 5 && delta2 > 1 && delta2 < 6 && (tesmp2 > 10 || tesmp3 > 10))) if((tesmp1 > tesmp2 && tesmp2 > tesmp3 && tesmp2 > testin-20 && tesmp2 < testin+20 && tesmp3 >= 10 && tesmp4 <= tesmp3 + 10) || (tesmp1 > 90 && tesmp2 >= 50 && tesmp3 >= 50 && tesmp4 < 20)) {
+            if(ret == 5 || (delta1 > 1 && delta1 < 5 && delta2 > 1 && delta2 < 6 && (secondLevel > 10 || thirdLevel > 10))) if((firstLevel > secondLevel && secondLevel > thirdLevel && secondLevel > testin-20 && secondLevel < testin+20 && thirdLevel >= 10 && fourthLevel <= thirdLevel + 10) || (firstLevel > 90 && secondLevel >= 50 && thirdLevel >= 50 && fourthLevel < 20)) {
                 ret = 1;
                 DebugLog("Simple Phoneme A");
             }
             if(delta1 > 2 && delta1 < 5 && delta2 > 2 && delta2 < 5 && delta3 > 2 && delta3 < 5)
-                if(tesmp2 == tesmp1 || tesmp2 == tesmp1+10 || tesmp1 == tesmp2 || tesmp1 == tesmp2+10)
-                    if(tesmp3 == tesmp4 || tesmp3 == tesmp4+10 || tesmp4 == tesmp3 || tesmp4 == tesmp3+10)
+                if(secondLevel == firstLevel || secondLevel == firstLevel+10 || firstLevel == secondLevel || firstLevel == secondLevel+10)
+                    if(thirdLevel == fourthLevel || thirdLevel == fourthLevel+10 || fourthLevel == thirdLevel || fourthLevel == thirdLevel+10)
                         ret = 17;
             DebugLog("Simple phoneme if module ret="+ret);
             if(first > 12) ret = 7;
-            if(delta1 > 1 && delta2 > 1 && fourth < 6 && tesmp1 >= 50 && tesmp2 >= 50 && tesmp3 >= 50) {
+            if(delta1 > 1 && delta2 > 1 && fourth < 6 && firstLevel >= 50 && secondLevel >= 50 && thirdLevel >= 50) {
                 ret = 1;
                 DebugLog("Simple Phoneme A ret =1");
             }
