@@ -51,7 +51,7 @@ public class SpeechRecognition : UnityEngine.MonoBehaviour
     bool GoogleASRResponse;
 
     // speech recognition string
-    private string stringToEdit = string.Empty;
+    private string recognizerOutput = string.Empty;
 
     private string currentASRInput;
 
@@ -173,47 +173,47 @@ public class SpeechRecognition : UnityEngine.MonoBehaviour
             
                 if (speechActivity != null)
                 {
-                    stringToEdit = speechActivity.Call<string>("getstr");
+                    recognizerOutput = speechActivity.Call<string>("getstr");
                 }
                 
-                if (stringToEdit != null)
+                if (recognizerOutput != null)
                 {
                     // if cancelled by user
-                    if (stringToEdit.Contains("<error=\"cancelled by user\""))
+                    if (recognizerOutput.Contains("<error=\"cancelled by user\""))
                     {
-                        stringToEdit = string.Empty;
+                        recognizerOutput = string.Empty;
                         GoogleASRStarted = false;
                         ASRLoadingStop();
                         showRecordingPlane = false;
                     }
-                    if (stringToEdit.Contains("<error=\""))
+                    if (recognizerOutput.Contains("<error=\""))
                     {
                         boardScript.ShowMessage("I didn't hear it clearly...");
                         
-                        stringToEdit = string.Empty;
+                        recognizerOutput = string.Empty;
                         GoogleASRStarted = false;
                         ASRLoadingStop();
                         showRecordingPlane = false;
                     }
-                    if (stringToEdit.Contains("<endofspeech/>"))
+                    if (recognizerOutput.Contains("<endofspeech/>"))
                     {
-                        stringToEdit = string.Empty;
+                        recognizerOutput = string.Empty;
                         GoogleASRStarted = false;
                     }
-                    if (stringToEdit.Contains("<startofspeech/>"))
+                    if (recognizerOutput.Contains("<startofspeech/>"))
                     {
-                        stringToEdit = string.Empty;
+                        recognizerOutput = string.Empty;
                     }
-                    if (stringToEdit.Length > 0)
+                    if (recognizerOutput.Length > 0)
                     {
                         GoogleASRStarted = false;
                         ASRLoadingStop();
                         showRecordingPlane = false;
-                        chatMessagesScript.SpeechRecognitionReceived(stringToEdit);
+                        chatMessagesScript.SpeechRecognitionReceived(recognizerOutput);
                         
-                        currentASRInput = stringToEdit;
+                        currentASRInput = recognizerOutput;
                         
-                        stringToEdit = string.Empty;
+                        recognizerOutput = string.Empty;
                     }
                 }
         }
@@ -260,7 +260,7 @@ public class SpeechRecognition : UnityEngine.MonoBehaviour
                         return;
                     }
                     
-                    stringToEdit = string.Empty;
+                    recognizerOutput = string.Empty;
 
                     if (!MicDisablingTimerActivate)
                     {
@@ -373,7 +373,7 @@ public class SpeechRecognition : UnityEngine.MonoBehaviour
         showRecordingPlane = false;
         ASRLoadingStop();
         
-        stringToEdit = "<error=\"cancelled by user\"";
+        recognizerOutput = "<error=\"cancelled by user\"";
     }
     
     void ASRLoadingStart()

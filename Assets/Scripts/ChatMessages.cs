@@ -1343,8 +1343,8 @@ public class ChatMessages : MonoBehaviour {
           "My masters are scientists from Caldelor Innovation Lab. They research and develop new technologies."
         };
 
-        int rand0 = UnityEngine.Random.Range(0, 10);
-        AddChatMessage(sayings[rand0], "laura");
+        int sayingIndex = UnityEngine.Random.Range(0, 10);
+        AddChatMessage(sayings[sayingIndex], "laura");
         scrollPosition.y = Mathf.Infinity;
 
         int fileNumber = UnityEngine.Random.Range(0, 5000);
@@ -1352,12 +1352,12 @@ public class ChatMessages : MonoBehaviour {
         string provider = TTSObject.Call<string>("getProvider");
         if (provider.ToLower().Equals("com.google.android.tts"))
         {
-          TTSObject.Call("talkToFile", sayings[rand0], fname, 0.9f);
+          TTSObject.Call("talkToFile", sayings[sayingIndex], fname, 0.9f);
           StartCoroutine(PlaySoundFromFile(fname));
         }
         else
         {
-          PlaySound(sayings[rand0]);
+          PlaySound(sayings[sayingIndex]);
         }
         showAbout = false;
       }
