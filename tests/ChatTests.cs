@@ -153,6 +153,11 @@ public class ChatTests
   public void LogoOpensTheCompanyPage()
   {
     Harness play = new Harness();
+    foreach (string question in new[] { "hello", "how are you", "what is your name" })
+    {
+      play.Do(question);
+      Assert.True(play.RunUntil(() => play.Shows("You said " + question + ". Tell me more.")));
+    }
     play.Do(":tap caldelor");
     Assert.True(play.RunUntil(() => play.Logged("Application.OpenURL http://www.caldelor.example/")));
   }

@@ -1,6 +1,7 @@
 // Stand-in of the Unity 4 engine: immediate mode GUI. What each frame draws is recorded (that list is
 // the screen); a tap that the host sets for the frame makes the first button whose rect holds it return true
-// (only the modal window's buttons while one is shown).
+// (only the modal window's buttons while one is shown); as in Unity, an area or window clips what is laid out in it,
+// so a control takes no tap outside its area's rect.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -69,7 +70,7 @@ namespace UnityEngine
     static GUISkin current = new GUISkin();
     static bool modalShown, inModal;
     static List<System.Action> windows = new List<System.Action>();
-    static readonly Stack<Vector2> origins = new Stack<Vector2>();
+    static readonly Stack<Rect> origins = new Stack<Rect>();
 
     public static List<Control> drawn = new List<Control>();
     public static Vector2? tap;
@@ -85,7 +86,7 @@ namespace UnityEngine
       modalShown = drawn.Exists(c => c.kind == "window");
       drawn = new List<Control>();
       origins.Clear();
-      origins.Push(new Vector2(0, 0));
+      origins.Push(new Rect(0, 0, Screen.width, Screen.height));
     }
 
     internal static bool Draw(string kind, Rect rect, string text, Texture image, GUIStyle style)
@@ -95,14 +96,14 @@ namespace UnityEngine
       if (string.IsNullOrEmpty(text))
         text = image != null ? image.name : style.normal.background != null ? style.normal.background.name : string.Empty;
       drawn.Add(new Control { kind = kind, rect = rect, text = text, style = style.name });
-      if (kind != "button" || !tap.HasValue || !rect.Contains(tap.Value) || modalShown && !inModal) return false;
+      if (kind != "button" || !tap.HasValue || !rect.Contains(tap.Value) || !origins.Peek().Contains(tap.Value) || modalShown && !inModal) return false;
       tap = null;
       return true;
     }
 
     internal static void PushOrigin(Rect rect)
     {
-      origins.Push(new Vector2(origins.Peek().x + rect.x, origins.Peek().y + rect.y));
+      origins.Push(new Rect(origins.Peek().x + rect.x, origins.Peek().y + rect.y, rect.width, rect.height));
     }
 
     internal static void PopOrigin()
